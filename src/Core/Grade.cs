@@ -1,0 +1,4 @@
+namespace BloodborneLauncher.Core;
+
+/// <summary>A trophy's grade.</summary>
+public enum Grade { Platinum, Gold, Silver, Bronze }
