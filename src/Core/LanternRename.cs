@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using static BloodborneLauncher.Core.Updater;
 
 namespace BloodborneLauncher.Core;
 

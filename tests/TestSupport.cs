@@ -1,0 +1,37 @@
+using BloodborneLauncher.Core;
+
+// Paths and the settings are static, so tests that point them at their own folders run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BloodborneLauncher.Tests;
+
+/// <summary>A temporary folder that also holds the launcher's settings folder; removed afterwards.</summary>
+public sealed class TempDir : IDisposable
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("launcher-test-").FullName;
+
+    public TempDir()
+    {
+        // The per-user settings folder follows XDG_CONFIG_HOME on this OS.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("BB_CONFIG", null);
+        Paths.PortDir = "";
+    }
+
+    public string this[string relative] => Path.Combine(Root, relative);
+
+    /// <summary>Writes a file (and its folders) under the temporary folder.</summary>
+    public string File(string relative, string text = "")
+    {
+        var path = this[relative];
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        System.IO.File.WriteAllText(path, text);
+        return path;
+    }
+
+    public void Dispose()
+    {
+        Paths.PortDir = "";
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
