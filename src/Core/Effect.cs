@@ -4,4 +4,4 @@ namespace BloodborneLauncher.Core;
 /// One of the effect packs: its key, its title, whether it is on by default,
 /// and an optional hint.
 /// </summary>
-public sealed record Effect(string Key, string Title, bool Default, string? Hint = null);
+public sealed record Effect(string Key, string Title, bool On = false, string? Hint = null);

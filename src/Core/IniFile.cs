@@ -42,7 +42,7 @@ public sealed class IniFile
         _changed.Clear();
         _values.Clear();
         foreach (var (k, v) in Defaults) _values[k] = v;
-        foreach (var e in Choices.Effects) _values[e.Key] = e.Default ? "1" : "0";
+        foreach (var e in Choices.Effects) _values[e.Key] = e.On ? "1" : "0";
         _lines = [];
         try
         {
