@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -617,11 +618,11 @@ public partial class MainWindow
             .Select(i => i.Tag).OfType<Type>().Distinct().ToList();
         foreach (var key in keys)
         {
-            await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
+            await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
             if (PageOf(key) is MorePage more)
                 foreach (string sectionKey in more.SectionKeys)
                 {
-                    await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
+                    await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
                     more.MakeSection(sectionKey);
                 }
         }

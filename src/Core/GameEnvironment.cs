@@ -360,7 +360,7 @@ public static class GameEnvironment
     /// rebuild. One name=value per entry, split on spaces; an entry without a name is
     /// ignored.
     /// </summary>
-    public static IEnumerable<(string key, string value)> ExtraVariables(LauncherSettings s)
+    public static IEnumerable<(string Name, string Value)> ExtraVariables(LauncherSettings s)
     {
         foreach (string p in s.Str("extra_env").Split(' ', StringSplitOptions.RemoveEmptyEntries))
         {

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shapes;
@@ -94,11 +95,11 @@ public sealed class ControlsPage : LauncherPage
         _profileBox.SelectionChanged += (_, _) => ProfileChosen();
         _deleteProfile = IconButton(SymbolRegular.Delete24, "Delete this profile", (_, _) => DeleteProfile());
         Add(Card(SymbolRegular.BookmarkMultiple24, "Profile",
-            row: Row(_profileBox, _deleteProfile), hint: out _profileHint));
+            null, Row(_profileBox, _deleteProfile), out _profileHint));
 
         Add(Card(SymbolRegular.Share24, "Save and share",
-            text: "Profiles are small JSON files. Copy one and paste it on any paste site (Pastebin, GitHub Gist, Rentry, hastebin…) to share it; others import it from the link.",
-            hint: out _));
+            "Profiles are small JSON files. Copy one and paste it on any paste site (Pastebin, GitHub Gist, Rentry, hastebin…) to share it; others import it from the link.",
+            null, out _));
         var profileButtons = new WrapPanel { Margin = new Thickness(46, -4, 0, 12) };
         profileButtons.Children.Add(SmallButton("Save as…", SymbolRegular.Save24, (_, _) => SaveProfile(),
             appearance: ControlAppearance.Secondary));
@@ -118,14 +119,14 @@ public sealed class ControlsPage : LauncherPage
         Body.Children.Add(profileButtons);
 
         Group("Gamepad");
-        Add(Card(SymbolRegular.Games24, "Controller", text: "", hint: out _padStatus, chevron: false));
+        Add(Card(SymbolRegular.Games24, "Controller", "", null, out _padStatus));
         ComboRow(SymbolRegular.Icons24, "Controller icons",
             "The controller's buttons in the game's menus and prompts. Automatic shows PlayStation buttons with a PlayStation controller and Xbox buttons (A, B, X, Y, LB, RT…) with any other; rebound buttons show as bound. Also in-game under System › PC Controls",
             Choices.PadIcons,
             () => Ini.Get("pad_icons", "auto"), v => Ini.Set("pad_icons", v), width: 240);
         IniToggle(SymbolRegular.ArrowSwap24, "Swap sticks",
             "Move with the right stick and look with the left", "pad_swap_sticks",
-            onChanged: Rebuild);
+            onChange: Rebuild);
         IniToggle(SymbolRegular.ArrowBidirectionalLeftRight24, "Invert camera left / right",
             "The camera stick's horizontal direction", "pad_invert_look_x");
         IniToggle(SymbolRegular.ArrowBidirectionalUpDown24, "Invert camera up / down",
@@ -273,11 +274,11 @@ public sealed class ControlsPage : LauncherPage
         _overlay.MouseDown += (_, e) => { if (e.OriginalSource == _overlay) { EndCapture(); } };
 
         var stack = new Grid();
-        ((System.Windows.Controls.ContentControl)this).Content = null;
+        Content = null;
         stack.Children.Add(Scroller);
         // Added after the scroller so the overlay draws above the table and takes its clicks.
         stack.Children.Add(_overlay);
-        ((System.Windows.Controls.ContentControl)this).Content = stack;
+        Content = stack;
         PreviewKeyDown += Page_PreviewKeyDown;
 
         // The controller readout refreshes while the page is shown.
@@ -850,7 +851,7 @@ public sealed class ControlsPage : LauncherPage
             "Saves your current bindings so you can switch back to them or share them.",
             [new Prompt.Field("Name", current.BuiltIn ? "" : current.Name, "My controls"),
              new Prompt.Field("Author", S.Str("profile_author"), "Optional"),
-             new Prompt.Field("Description", current.Description, "What the layout is good for (optional)", multi: true)]);
+             new Prompt.Field("Description", current.Description, "What the layout is good for (optional)", Multiline: true)]);
         if (values == null) { return; }
         var name = values[0].Trim();
         if (name.Length == 0) { name = "My controls"; }

@@ -130,7 +130,7 @@ public sealed class EnginePage : LauncherPage
                     // The choice row can be built as a segmented control or a combo box, so the
                     // reset handles both; the segmented one is told to fire so its change handler
                     // runs.
-                    if (combo is Segmented seg) seg.Select(index, fire: true);
+                    if (combo is Segmented seg) seg.Select(index, notify: true);
                     else if (combo is ComboBox combo2) combo2.SelectedIndex = index;
                 });
                 break;

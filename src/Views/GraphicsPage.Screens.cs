@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using BloodborneLauncher.Core;
-using BloodborneLauncher.Data;
 using Microsoft.Win32;
 using Wpf.Ui.Controls;
 using TextBlock = System.Windows.Controls.TextBlock;
@@ -21,7 +20,7 @@ public sealed class GraphicsPage : LauncherPage
     {
         Add(Card(SymbolRegular.Target24, "Best settings for this PC", Hardware.Detect().Summary,
             SmallButton("Recommend…", SymbolRegular.DesktopPulse24,
-                (_, _) => MainWindow.Instance.OfferBestSettings(), ControlAppearance.Secondary), out _, false));
+                (_, _) => MainWindow.Instance.OfferBestSettings(firstRun: false), ControlAppearance.Secondary), out _, false));
 
         Group("Upscaler");
         // Migrate off fsr411 if its files aren't there
@@ -70,7 +69,7 @@ public sealed class GraphicsPage : LauncherPage
                 () => Ini.Get(key2, key2 is "show_fps_cpu" or "show_fps_gpu" ? "0" : "1") == "1",
                 v => Ini.Set(key2, v ? "1" : "0"), fps);
             // The margin applies to the row just added to fps, so it must follow ToggleRow.
-            fps.Children[^1].Margin = new Thickness(24, 0, 0, 0);     // suboptions are visibly nested
+            ((FrameworkElement)fps.Children[^1]).Margin = new Thickness(24, 0, 0, 0);     // suboptions are visibly nested
         }
         // The DLSS card is created with an empty hint; UpdateUpscaler sets its text on every show
         // and port change.

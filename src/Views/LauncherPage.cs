@@ -252,9 +252,9 @@ public abstract class LauncherPage : Page
 
     /// <summary>Action button small enough to sit inline with a card's control — the default theme button is far too tall to
     /// share a card row.</summary>
-    public static Button SmallButton(string text, SymbolRegular icon, RoutedEventHandler click, ControlAppearance look = ControlAppearance.Secondary)
+    public static Button SmallButton(string text, SymbolRegular icon, RoutedEventHandler click, ControlAppearance appearance = ControlAppearance.Secondary)
     {
-        var button = new Button { Content = text, Icon = Icon(icon), Appearance = look, Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(10, 5, 10, 5), VerticalAlignment = VerticalAlignment.Center };
+        var button = new Button { Content = text, Icon = Icon(icon), Appearance = appearance, Margin = new Thickness(6, 0, 0, 0), Padding = new Thickness(10, 5, 10, 5), VerticalAlignment = VerticalAlignment.Center };
         button.Click += click;
         return button;
     }
@@ -281,7 +281,7 @@ public abstract class LauncherPage : Page
     /// controls can use this directly without a one-off combo control.
     /// </summary>
     protected FrameworkElement ComboRow(SymbolRegular icon, string title, string hint, IReadOnlyList<Choice> choices,
-        Func<string> get, Action<string> set, Panel into = null, double width = 240, Action changed = null, Func<Choice, bool> enabled = null)
+        Func<string> get, Action<string> set, Panel into = null, double width = 240, Action onChange = null, Func<Choice, bool> enabled = null)
     {
         TextBlock note = null;                                // a choice's long-form note rides under the control
         string choiceValues = string.Join(" · ", choices.Select(c => c.Label));   // keyboard search can find the options a row offers
@@ -304,7 +304,7 @@ public abstract class LauncherPage : Page
                 set(choices[index].Value);
                 Apply(index);
                 Ws.SaveSoon();
-                changed?.Invoke();
+                onChange?.Invoke();
             };
             // The note block is kept on the row's Tag for later lookup.
             dotted.Tag = note;
@@ -334,7 +334,7 @@ public abstract class LauncherPage : Page
             set(choices[box.SelectedIndex].Value);
             Apply(box.SelectedIndex);
             Ws.SaveSoon();
-            changed?.Invoke();
+            onChange?.Invoke();
         };
         row.Tag = note;
         return box;
@@ -342,31 +342,31 @@ public abstract class LauncherPage : Page
 
     /// <summary>Labelled dropdown bound to a key in the launcher settings.</summary>
     protected FrameworkElement SettingCombo(SymbolRegular icon, string title, string hint, IReadOnlyList<Choice> choices,
-        string key, Panel into = null, Action changed = null) =>
-        ComboRow(icon, title, hint, choices, () => S.Str(key), v => S.Set(key, v), into, changed: changed);
+        string key, Panel into = null, Action onChange = null) =>
+        ComboRow(icon, title, hint, choices, () => S.Str(key), v => S.Set(key, v), into, onChange: onChange);
 
     /// <summary>Labelled dropdown bound to a key in the game's dvars.cfg.</summary>
     protected FrameworkElement IniCombo(SymbolRegular icon, string title, string hint, IReadOnlyList<Choice> choices,
-        string key, Panel into = null, Action changed = null, Func<Choice, bool> enabled = null) =>
-        ComboRow(icon, title, hint, choices, () => Ini.Get(key, ""), v => Ini.Set(key, v), into, changed: changed, enabled: enabled);
+        string key, Panel into = null, Action onChange = null, Func<Choice, bool> enabled = null) =>
+        ComboRow(icon, title, hint, choices, () => Ini.Get(key, ""), v => Ini.Set(key, v), into, onChange: onChange, enabled: enabled);
 
     /// <summary>On/off toggle row.</summary>
-    protected ToggleSwitch ToggleRow(SymbolRegular icon, string title, string hint, Func<bool> get, Action<bool> set, Panel into = null, Action changed = null)
+    protected ToggleSwitch ToggleRow(SymbolRegular icon, string title, string hint, Func<bool> get, Action<bool> set, Panel into = null, Action onChange = null)
     {
         var toggle = new ToggleSwitch { IsChecked = get(), VerticalAlignment = VerticalAlignment.Center };
         // Click, not Checked, so only user clicks persist, not the initial IsChecked assignment.
-        toggle.Click += (_, _) => { set(toggle.IsChecked == true); Ws.SaveSoon(); changed?.Invoke(); };
+        toggle.Click += (_, _) => { set(toggle.IsChecked == true); Ws.SaveSoon(); onChange?.Invoke(); };
         Add(Card(icon, title, hint, toggle, out _), into);
         return toggle;
     }
 
     /// <summary>Toggle bound to a launcher settings key.</summary>
-    protected ToggleSwitch SettingToggle(SymbolRegular icon, string title, string hint, string key, Panel into = null, Action changed = null) =>
-        ToggleRow(icon, title, hint, () => S.Bool(key), v => S.Set(key, v), into, changed);
+    protected ToggleSwitch SettingToggle(SymbolRegular icon, string title, string hint, string key, Panel into = null, Action onChange = null) =>
+        ToggleRow(icon, title, hint, () => S.Bool(key), v => S.Set(key, v), into, onChange);
 
     /// <summary>Toggle bound to a dvars.cfg flag.</summary>
-    protected ToggleSwitch IniToggle(SymbolRegular icon, string title, string hint, string key, Panel into = null, Action changed = null) =>
-        ToggleRow(icon, title, hint, () => Ini.Flag(key), v => Ini.Set(key, v ? "1" : "0"), into, changed);
+    protected ToggleSwitch IniToggle(SymbolRegular icon, string title, string hint, string key, Panel into = null, Action onChange = null) =>
+        ToggleRow(icon, title, hint, () => Ini.Flag(key), v => Ini.Set(key, v ? "1" : "0"), into, onChange);
 
     /// <summary>Slider with a readout that also accepts typed values. The caller's delegates read and store the value.</summary>
     protected Slider SliderRow(SymbolRegular icon, string title, string hint, double min, double max, double step,

@@ -106,8 +106,8 @@ public sealed class MorePage : LauncherPage
 
     private void Open(int index)
     {
-        // raise: false keeps Changed from calling Open again.
-        _tabs.Select(index, raise: false);
+        // notify: false keeps Changed from calling Open again.
+        _tabs.Select(index, notify: false);
         var page = PageOf(Sections[index].Page);
         // Navigating to the page already shown is skipped, but OnShown still runs so the section
         // refreshes.

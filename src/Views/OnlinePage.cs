@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using BloodborneLauncher.Core;
+using W = Wpf.Ui.Controls.SymbolRegular;
 
 namespace BloodborneLauncher.Views;
 
@@ -259,7 +260,7 @@ public sealed class OnlinePage : LauncherPage
                 row.Margin = new Thickness(24, 0, 0, 4);
                 _results.Children.Add(row);
                 LauncherPage.Ws.Log($"{result.Name} {result.Address}: {(result.Ok ? "reachable" : "not reachable " + result.Detail)}",
-                    result.Ok ? LogLevel.Good : LogLevel.Warning);
+                    result.Ok ? LogLevel.Good : LogLevel.Warn);
             }
         }
         finally

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using BloodborneLauncher.Core;
 using Microsoft.Win32;
+using W = Wpf.Ui.Controls.SymbolRegular;
 
 namespace BloodborneLauncher.Views;
 

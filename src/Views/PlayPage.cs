@@ -67,7 +67,7 @@ public sealed class PlayPage : LauncherPage
             SymbolRegular.ArrowSync24, "Engine update available",
             "This package has an older engine than this launcher: the crash fixes since then are missing. Updating downloads the latest package and keeps your settings, saves and mods.",
             SmallButton("Update engine", SymbolRegular.ArrowSync24, async (_, _) => await MainWindow.Instance.UpdateEngineAsync(), ControlAppearance.Primary),
-            out _, accent: false);
+            out _);
         _engineCard.Margin = new Thickness(0, 12, 0, 0);
         Body.Children.Add(_engineCard);
 
@@ -80,7 +80,7 @@ public sealed class PlayPage : LauncherPage
                 SymbolRegular.ChatBubblesQuestion24, "Join the Discord", "Help, news, co-op partners and beta feedback",
                 Row(SmallButton("Join", SymbolRegular.Open24, (_, _) => OpenDiscord(), ControlAppearance.Primary),
                     IconButton(SymbolRegular.Dismiss24, "Hide", (_, _) => { S.Set("discord_hidden", true); Ws.SaveSoon(); Body.Children.Remove(discord); })),
-                out _, accent: false);
+                out _);
             discord.Margin = new Thickness(0, 12, 0, 0);
             Body.Children.Add(discord);
         }
@@ -89,7 +89,7 @@ public sealed class PlayPage : LauncherPage
         var game = Card(SymbolRegular.Gamepad24, "Game folder", "",
             Row(SmallButton("Browse", SymbolRegular.Folder24, (_, _) => ChooseGame(), ControlAppearance.Secondary),
                 IconButton(SymbolRegular.Open24, "Open in Explorer", (_, _) => Paths.OpenFolder(GameEnvironment.GameDir(S)))),
-            out _gameHint, accent: false);
+            out _gameHint);
         _gameIcon = game.Icon;
         game.ShowIcon = true;
         Add(game);
@@ -100,29 +100,29 @@ public sealed class PlayPage : LauncherPage
         Add(Card(SymbolRegular.Folder24, "DLC folder", "",
             Row(SmallButton("Browse", SymbolRegular.Folder24, (_, _) => ChooseDlc(), ControlAppearance.Secondary),
                 IconButton(SymbolRegular.Open24, "Open in Explorer", (_, _) => Paths.OpenFolder(GameEnvironment.DlcDir(S))), _resetDlc),
-            out _dlcHint, accent: false));
+            out _dlcHint));
         Add(Card(SymbolRegular.ShareAndroid24, "Add to Steam", "Bloodborne as a non-Steam game in your Steam library: Steam Input, the overlay and Big Picture work with it",
-            SmallButton("Add to Steam", SymbolRegular.GameControllerShortcut24, (_, _) => AddToSteam(), ControlAppearance.Secondary), out _, accent: false));
+            SmallButton("Add to Steam", SymbolRegular.GameControllerShortcut24, (_, _) => AddToSteam(), ControlAppearance.Secondary), out _));
 
         _profileButton = SmallButton("Main", SymbolRegular.People24, (_, _) => ShowProfileMenu(), ControlAppearance.Secondary);
         Add(Card(SymbolRegular.PersonSquare24, "Player profile", "Each profile has its own save files and trophies, so several people can play their own runs on this PC",
             Row(_profileButton, SmallButton("New…", SymbolRegular.Add24, (_, _) => NewProfile(), ControlAppearance.Secondary),
                 IconButton(SymbolRegular.Rename24, "Rename this profile", (_, _) => RenameProfile()),
-                IconButton(SymbolRegular.Person24, "Remove this profile from the list (its saves stay on disk)", (_, _) => RemoveProfile())), out _profileHint, accent: false));
+                IconButton(SymbolRegular.Person24, "Remove this profile from the list (its saves stay on disk)", (_, _) => RemoveProfile())), out _profileHint));
         // "" sends the saves back to the default root.
         _resetUser = IconButton(SymbolRegular.ArrowUndo24, "Back to the default folder", (_, _) => { S.Set("user_dir", ""); Ws.SaveSoon(); Refresh(); });
         Add(Card(SymbolRegular.FolderOpen24, "Saves folder", "",
             Row(SmallButton("Browse", SymbolRegular.Folder24, (_, _) => ChooseUser(), ControlAppearance.Secondary),
-                IconButton(SymbolRegular.Open24, "Open in Explorer", (_, _) => Paths.OpenFolder(GameEnvironment.SavesRoot(S))), _resetUser), out _userHint, accent: false));
+                IconButton(SymbolRegular.Open24, "Open in Explorer", (_, _) => Paths.OpenFolder(GameEnvironment.SavesRoot(S))), _resetUser), out _userHint));
         _restoreButton = SmallButton("Restore…", SymbolRegular.History24, (_, _) => ShowBackupMenu(), ControlAppearance.Secondary);
         var backupToggle = new Wpf.Ui.Controls.ToggleSwitch { IsChecked = S.Bool("save_backups"), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
         // The hint is refreshed so it switches between the backup count and "Off" at once.
         backupToggle.Click += (_, _) => { S.Set("save_backups", backupToggle.IsChecked == true); Ws.SaveSoon(); RefreshBackups(); };
         Add(Card(SymbolRegular.History24, "Save backups", "Before every start, when this profile's saves changed. The newest 10 are kept",
             Row(_restoreButton,
-                IconButton(SymbolRegular.Open24, "Open the backups folder", (_, _) => { System.IO.Directory.CreateDirectory(SaveBackups.Folder(S)); Paths.OpenFolder(SaveBackups.Folder(S)); }), backupToggle), out _backupHint, accent: false));
+                IconButton(SymbolRegular.Open24, "Open the backups folder", (_, _) => { System.IO.Directory.CreateDirectory(SaveBackups.Folder(S)); Paths.OpenFolder(SaveBackups.Folder(S)); }), backupToggle), out _backupHint));
         Add(Card(SymbolRegular.ArrowDownload24, "Import saves", "From shadPS4, another Bloodborne port, or a PS4 save exported decrypted (Apollo Save Tool, Save Wizard). This profile's saves are backed up first",
-            SmallButton("Import…", SymbolRegular.FolderOpen24, (_, _) => ImportSaves(), ControlAppearance.Secondary), out _, accent: false));
+            SmallButton("Import…", SymbolRegular.FolderOpen24, (_, _) => ImportSaves(), ControlAppearance.Secondary), out _));
         ComboRow(SymbolRegular.TextFont24, "In-game menu language", "The port's settings menu (Insert or L3 + R3)", Choices.MenuLanguages, () => Ini.Get("menu_language", "en"), v => Ini.Set("menu_language", v), null, 240);
 
         _clock = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
@@ -373,7 +373,7 @@ public sealed class PlayPage : LauncherPage
             var source = Prompt.Choose("Import saves", "Choose the folder with your saves (another port's whole folder is fine), or a save file: a .zip of the save, or one of its files (userdata0000).", "Cancel", "A folder…", "A file or .zip…");
             if (source <= 0) return;
             string? dir;
-            if (source == 1) dir = PickFolder("The folder with your saves (another port's whole folder is fine)");
+            if (source == 1) dir = PickFolder("The folder with your saves (another port's whole folder is fine)", "");
             else
             {
                 var dialog = new Microsoft.Win32.OpenFileDialog { Title = "A save file: a .zip of the save, or one of its files (userdata0000)", Filter = "Bloodborne saves (*.zip;userdata*)|*.zip;userdata*|All files|*.*" };

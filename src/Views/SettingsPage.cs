@@ -432,7 +432,7 @@ public sealed class SettingsPage : LauncherPage
         });
         Ws.Log(left == 0
             ? "Shader cache cleared: the next start compiles the shaders again."
-            : $"Shader cache: {left} entries could not be removed ({cache}).", left == 0 ? LogLevel.Good : LogLevel.Warning);
+            : $"Shader cache: {left} entries could not be removed ({cache}).", left == 0 ? LogLevel.Good : LogLevel.Warn);
     }
 
     // Share the shader cache as a zip. Saving works any time; using one waits
