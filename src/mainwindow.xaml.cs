@@ -67,6 +67,8 @@ public partial class MainWindow
         // Classic keeps the sidebar and drops the tab strip; the other layout the reverse.
         Sidebar.Visibility = SettingRow.Classic ? Visibility.Visible : Visibility.Collapsed;
         TabStrip.Visibility = SettingRow.Classic ? Visibility.Collapsed : Visibility.Visible;
+        // Cheats sits in the sidebar only where the engine has its hooks, as on the More page.
+        ClassicCheats.Visibility = CheatsPage.Supported ? Visibility.Visible : Visibility.Collapsed;
         if (!SettingRow.Classic) ApplyGlass();
         LauncherTheme.Apply(ws.Settings, !SettingRow.Classic);
         ApplyWindowButtons();
@@ -904,7 +906,7 @@ public partial class MainWindow
 
         // Online trust is prepared before the game starts.
         if (!HuntersDream.OnlinePaused && ini.Get("online_enabled", "") == "1")
-            await Online.PrepareTrustAsync();
+            if (await Online.PrepareTrustAsync() is { } trust) ws.Log(trust, LogLevel.Warn);
 
         // Resolution patches and the output resolution both set the game's resolution:
         // a patch that names one gets a choice, unless it agrees with the output.

@@ -12,8 +12,9 @@ public sealed class TempDir : IDisposable
 
     public TempDir()
     {
-        // The per-user settings folder follows XDG_CONFIG_HOME on this OS.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        // The per-user settings folder follows XDG_CONFIG_HOME on this OS, and only once it exists.
+        Directory.CreateDirectory(this["config"]);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", this["config"]);
         Environment.SetEnvironmentVariable("BB_CONFIG", null);
         Paths.PortDir = "";
     }

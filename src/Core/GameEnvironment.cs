@@ -24,7 +24,7 @@ public static class GameEnvironment
     }
 
     /// <summary>
-    /// The saves folder of whichever player profile is current, not the saves root itself.
+    /// The saves folder of whichever player profile is current (Main's is the saves root itself).
     /// </summary>
     public static string UserDir(LauncherSettings s) =>
         PlayerProfiles.Folder(s, PlayerProfiles.Current(s));
@@ -346,6 +346,11 @@ public static class GameEnvironment
         // which exists precisely to put the switches back.
         if (!s.Bool("safe_mode_next")) foreach (var (key, value) in EngineSwitches.Changed(s)) env[key] = value;
 
+        // The chosen cheats, with their amounts; safe mode leaves them out like the switches.
+        if (!s.Bool("safe_mode_next"))
+            foreach (var (key, variable) in CheatVariables)
+                if (s.Bool(key)) env[variable] = s.Int(key + "_amount").ToString(System.Globalization.CultureInfo.InvariantCulture);
+
         // Applied after safe mode, so user-typed variables override even the safe-mode values.
         foreach (var (key, value) in ExtraVariables(s)) env[key] = value;
 
@@ -354,6 +359,14 @@ public static class GameEnvironment
 
         return env;
     }
+
+    /// <summary>
+    /// Each cheat's launcher setting and the variable that hands its amount to the engine. The
+    /// engine is an outside program: these names are what its cheat hooks read, so a bb-probe.exe
+    /// that has the hooks holds them (CheatsPage.Supported looks for them).
+    /// </summary>
+    public static readonly (string Key, string Variable)[] CheatVariables =
+        [("cheat_vials", "BB_CHEAT_VIALS"), ("cheat_bullets", "BB_CHEAT_BULLETS")];
 
     /// <summary>
     /// Extra variables from the advanced tab, for testing build switches without a

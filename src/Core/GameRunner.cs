@@ -112,7 +112,7 @@ public sealed class GameRunner
 
         try
         {
-            var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
+            var process = new Process { StartInfo = psi };
 
             // Opened before Start() so the first lines are not lost.
             OpenLog();
@@ -143,6 +143,9 @@ public sealed class GameRunner
             _process = process;
 
             StartedAt = DateTime.Now;
+            // Raised only from here, once the reads have begun and the run is recorded: a game
+            // that closes at once still has its output waited for, and is not left marked running.
+            process.EnableRaisingEvents = true;
             return null;
         }
         catch (Exception ex)

@@ -19,7 +19,7 @@ public sealed class LauncherSettings
     public const string ShadnetServer = "srv.shadps4.net:31313";
     /// <summary>Default value of every launcher key. Key names and value types match the Python
     /// launcher so settings.json stays readable by it.</summary>
-    private static Dictionary<string, JsonNode?> Defaults() => new()
+    internal static Dictionary<string, JsonNode?> Defaults() => new()
     {
         ["ui_language"] = "en",
         ["game_dir"] = "",

@@ -122,12 +122,12 @@ public static class MemoryCheck
     /// Sequential layout keeps the field order the native call writes into.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    private struct MemoryStatus
+    internal struct MemoryStatus
     {
         public uint Length, Load;
         public ulong TotalPhys, AvailPhys, TotalPageFile, AvailPageFile, TotalVirtual, AvailVirtual, AvailExtended;
     }
 
     [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
+    internal static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
 }

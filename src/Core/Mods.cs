@@ -106,6 +106,6 @@ public static class Mods
         "msg", "mtd", "obj", "other", "param", "paramdef", "parts", "remo", "script",
         "sfx", "shader", "sound",
     };
-    private static readonly string[] Serials = { "CUSA03173", "CUSA00900", "CUSA00207", "CUSA00208", "CUSA00299", "CUSA01363", "CUSA03179", "CUSA03014", "CUSA03023" };
+    internal static readonly string[] Serials = { "CUSA03173", "CUSA00900", "CUSA00207", "CUSA00208", "CUSA00299", "CUSA01363", "CUSA03179", "CUSA03014", "CUSA03023" };
     private static readonly string[] LooseFileTypes = { ".txt", ".md", ".jpg", ".png", ".ini" };
 }

@@ -36,10 +36,11 @@ public static class SteamShortcut
     /// existing entry rather than stacking copies. Steam has to be closed, and an account has to
     /// have signed in at least once.
     /// </summary>
+    /// <param name="steam">The Steam folder; the installed one when not given.</param>
     /// <returns>The account ids the shortcut was written for.</returns>
-    public static List<string> Add(string exe)
+    public static List<string> Add(string exe, string? steam = null)
     {
-        string steam = SteamDir() ?? throw new InvalidOperationException("Steam is not installed for this Windows user.");
+        steam ??= SteamDir() ?? throw new InvalidOperationException("Steam is not installed for this Windows user.");
         // Steam writes its in-memory list back on exit, which would discard this edit.
         if (SteamRunning()) throw new InvalidOperationException("Close Steam first (Steam › Exit): it rewrites its shortcut list when it closes.");
         var accounts = Accounts(steam);

@@ -45,9 +45,6 @@ public sealed class TrophyToast : Window
   [DllImport("user32.dll")]
   static extern IntPtr MonitorFromPoint(Point32 point, uint flags);
 
-  [DllImport("user32.dll", CharSet = CharSet.Auto)]
-  static extern bool GetMonitorInfo(IntPtr monitor, ref MonitorInfo info);
-
   readonly string Corner;
   readonly TranslateTransform Slide = new TranslateTransform();
 
@@ -210,8 +207,8 @@ public sealed class TrophyToast : Window
 
     // A default point is (0,0), which falls on the primary monitor.
     var monitor = window == IntPtr.Zero ? MonitorFromPoint(default, MONITOR_DEFAULTTOPRIMARY) : MonitorFromWindow(window, MONITOR_DEFAULTTONEAREST);
-    var info = new MonitorInfo { Size = Marshal.SizeOf<MonitorInfo>() };
-    if (!GetMonitorInfo(monitor, ref info))
+    var info = new WindowsMonitors.MonitorInfo { Size = Marshal.SizeOf<WindowsMonitors.MonitorInfo>() };
+    if (!WindowsMonitors.GetMonitorInfo(monitor, ref info))
       return SystemParameters.WorkArea;
 
     // Device pixels back to DIPs.
@@ -267,23 +264,6 @@ public sealed class TrophyToast : Window
       BeginAnimation(OpacityProperty, fade);
     };
     hold.Start();
-  }
-
-  [StructLayout(LayoutKind.Sequential)]
-  struct Rect32
-  {
-    public int Left, Top, Right, Bottom;
-  }
-
-  [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
-  struct MonitorInfo
-  {
-    /// <summary>
-    /// Must be set to the struct size before calling GetMonitorInfo, or the call fails.
-    /// </summary>
-    public int Size;
-    public Rect32 Monitor, Work;
-    public uint Flags;
   }
 
   [StructLayout(LayoutKind.Sequential)]
