@@ -250,7 +250,7 @@ public sealed class PlayPage : LauncherPage
 
     private void OpenDiscord()
     {
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://discord.example/invite") { UseShellExecute = true }); }
+        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(LauncherSettings.Discord) { UseShellExecute = true }); }
         catch (System.Exception ex) { Ws.Log("Could not open the Discord link: " + ex.Message, LogLevel.Warn); }
     }
 

@@ -220,7 +220,7 @@ public sealed class SettingsPage : LauncherPage
         RefreshDiscord();
         Add(Card(SymbolRegular.BroadcastActivity24, "Discord", "Help, news, co-op partners and beta feedback",
             SmallButton("Join", SymbolRegular.Open24, (_, _) =>
-                Process.Start(new ProcessStartInfo("https://discord.gg/example") { UseShellExecute = true })), out _), null);
+                Process.Start(new ProcessStartInfo(LauncherSettings.Discord) { UseShellExecute = true })), out _), null);
 
         Group("Updates");
         Add(Card(SymbolRegular.ArrowDownload24, "Launcher updates", "",
