@@ -67,8 +67,9 @@ public partial class MainWindow
         // Classic keeps the sidebar and drops the tab strip; the other layout the reverse.
         Sidebar.Visibility = SettingRow.Classic ? Visibility.Visible : Visibility.Collapsed;
         TabStrip.Visibility = SettingRow.Classic ? Visibility.Collapsed : Visibility.Visible;
-        // Cheats sits in the sidebar only where the engine has its hooks, as on the More page.
-        ClassicCheats.Visibility = CheatsPage.Supported ? Visibility.Visible : Visibility.Collapsed;
+        // Cheats sits in the sidebar only where the engine has its hooks, and drops out as on the
+        // More page, so settings search does not offer it either.
+        if (!CheatsPage.Supported) ((Panel)ClassicCheats.Parent).Children.Remove(ClassicCheats);
         if (!SettingRow.Classic) ApplyGlass();
         LauncherTheme.Apply(ws.Settings, !SettingRow.Classic);
         ApplyWindowButtons();

@@ -5,13 +5,6 @@ namespace BloodborneLauncher.Tests;
 /// <summary>Jobs 10 and 15: what the Display and Cheats pages choose reaches the game.</summary>
 public class DisplayTests
 {
-    static LauncherSettings Settings()
-    {
-        var s = new LauncherSettings();
-        s.Load();
-        return s;
-    }
-
     [Fact]
     public void DisplaySettingsReachTheGamesEnvironment()
     {

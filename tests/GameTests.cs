@@ -6,14 +6,6 @@ namespace BloodborneLauncher.Tests;
 /// <summary>Jobs 2, 3 and 16: starting the game, checking its folder, the engine switches.</summary>
 public class GameTests
 {
-    static LauncherSettings Settings(params (string Key, string Value)[] values)
-    {
-        var s = new LauncherSettings();
-        s.Load();
-        foreach (var (k, v) in values) s.Set(k, v);
-        return s;
-    }
-
     /// <summary>A param.sfo as a PS4 dump has it: string values (format 0x0204) and integers (0x0404).</summary>
     internal static string Sfo(string path, params (string Key, object Value)[] entries)
     {

@@ -6,13 +6,6 @@ namespace BloodborneLauncher.Tests;
 /// <summary>Job 18: sharing settings and shader caches, versions, and the Discord status.</summary>
 public class SettingsTests
 {
-    static LauncherSettings Settings()
-    {
-        var s = new LauncherSettings();
-        s.Load();
-        return s;
-    }
-
     [Fact]
     public void ASettingsCodeGivesTheSameValuesElsewhereAndDropsKeysOffTheAllowlist()
     {

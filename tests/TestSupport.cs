@@ -36,3 +36,16 @@ public sealed class TempDir : IDisposable
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 }
+
+/// <summary>What several tests start from.</summary>
+public static class Fixtures
+{
+    /// <summary>The launcher settings as the start loads them, with some values set.</summary>
+    public static LauncherSettings Settings(params (string Key, string Value)[] values)
+    {
+        var s = new LauncherSettings();
+        s.Load();
+        foreach (var (key, value) in values) s.Set(key, value);
+        return s;
+    }
+}
