@@ -907,7 +907,7 @@ public partial class MainWindow
 
         // Online trust is prepared before the game starts.
         if (!HuntersDream.OnlinePaused && ini.Get("online_enabled", "") == "1")
-            if (await Online.PrepareTrustAsync() is { } trust) ws.Log(trust, LogLevel.Warn);
+            if (await Online.PrepareTrustAsync(ini) is { } trust) ws.Log(trust, LogLevel.Warn);
 
         // Resolution patches and the output resolution both set the game's resolution:
         // a patch that names one gets a choice, unless it agrees with the output.

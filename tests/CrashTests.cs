@@ -8,8 +8,7 @@ public class CrashTests
     public void ReportHoldsTheCodeAChangedSettingAndTheLogsEnd()
     {
         using var dir = new TempDir();
-        var s = new LauncherSettings();
-        s.Load();
+        var s = Settings();
         s.Set("fps_mode", "120");
         s.Set("hd_token", "secret-token");
         var ini = new IniFile();
@@ -36,8 +35,7 @@ public class CrashTests
     public void SafeModeTurnsTheOptionalFeaturesOff()
     {
         using var dir = new TempDir();
-        var s = new LauncherSettings();
-        s.Load();
+        var s = Settings();
         foreach (var key in new[] { "exp_fast_loading", "exp_hot_pages", "exp_camera_easing", "exp_occlusion",
                      "exp_async_pipelines", "exp_vram_budget", "audio_priority", "mods_enabled", "cheat_vials", "safe_mode_next" })
             s.Set(key, true);

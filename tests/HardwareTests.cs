@@ -12,8 +12,7 @@ public class HardwareTests
         dir.File("port/bin/nvngx_dlss.dll");
         Paths.PortDir = dir["port"];
         dir.File("port/bbport.ini", ini);
-        var s = new LauncherSettings();
-        s.Load();
+        var s = Settings();
         var i = new IniFile();
         i.Load();
         return (s, i);

@@ -6,13 +6,7 @@ namespace BloodborneLauncher.Tests;
 /// <summary>Jobs 4 to 7: player profiles, save backups, importing saves, the Steam shortcut.</summary>
 public class SavesTests
 {
-    static LauncherSettings Settings(TempDir t)
-    {
-        var s = new LauncherSettings();
-        s.Load();
-        s.Set("user_dir", t["saves"]);
-        return s;
-    }
+    static LauncherSettings Settings(TempDir t) => Fixtures.Settings(("user_dir", t["saves"]));
 
     [Fact]
     public void ProfilesHaveTheirOwnFoldersCheckedNamesAndMainStays()

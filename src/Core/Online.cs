@@ -59,18 +59,17 @@ public static class Online
 
     /// <summary>
     /// Lets other players reach the game: a Windows Firewall rule that allows the engine's
-    /// binary to receive on the local P2P port (online_p2p_port, 3658 when empty). The rule is
+    /// binary to receive on the local P2P port (online_p2p_port in the launcher's ini as it stands,
+    /// unsaved changes too; 3658 when empty). The rule is
     /// added once, elevated, and found by its name after that. A failure comes back as a line for
     /// the log and does not stop the start; the game then stays reachable through the
     /// connections it opens itself.
     /// </summary>
-    public static async Task<string?> PrepareTrustAsync()
+    public static async Task<string?> PrepareTrustAsync(IniFile ini)
     {
         if (!OperatingSystem.IsWindows()) return null;
         string exe = Path.Combine(Paths.BinariesDir, "bb-probe.exe");
         if (!File.Exists(exe)) return null;
-        var ini = new IniFile();
-        ini.Load();
         if (!int.TryParse(ini.Get("online_p2p_port").Trim(), out int port) || port is < 1 or > 65535) port = 3658;
         string rule = $"{Path.GetFileNameWithoutExtension(exe)} P2P UDP {port}";
         try

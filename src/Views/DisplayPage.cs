@@ -18,19 +18,20 @@ public sealed class DisplayPage : LauncherPage
     {
         Group("Resolution");
         // A stored size that is not in the list is a custom one; the boxes start at whatever is stored.
-        var (w, h) = Choices.OutputSize(Ini.Get("output_res", "1920x1080"));
+        string stored = Ini.Get("output_res", "1920x1080");
+        string shown = stored != Choices.Custom && Choices.OutputResolutions.Any(c => c.Value == stored) ? stored : Choices.Custom;
+        var (w, h) = Choices.OutputSize(stored);
         _width = w.ToString();
         _height = h.ToString();
         ComboRow(SymbolRegular.ScaleFill24, "Output resolution", "The size of the picture the upscaler draws", Choices.OutputResolutions,
-            () => Ini.Get("output_res", "1920x1080") is var v && v != Choices.Custom && Choices.OutputResolutions.Any(c => c.Value == v) ? v : Choices.Custom,
+            () => shown,
             v =>
             {
                 _custom.Visibility = v == Choices.Custom ? Visibility.Visible : Visibility.Collapsed;
                 if (v == Choices.Custom) StoreCustom();
                 else Ini.Set("output_res", v);
             });
-        bool custom = !Choices.OutputResolutions.Any(c => c.Value == Ini.Get("output_res", "1920x1080"));
-        _custom.Visibility = custom ? Visibility.Visible : Visibility.Collapsed;
+        _custom.Visibility = shown == Choices.Custom ? Visibility.Visible : Visibility.Collapsed;
         TextRow(SymbolRegular.ArrowBidirectionalLeftRight24, "Width", null, "1920", () => _width, v => { _width = v; StoreCustom(); }, _custom, 120);
         TextRow(SymbolRegular.ArrowBidirectionalUpDown24, "Height", null, "1080", () => _height, v => { _height = v; StoreCustom(); }, _custom, 120);
         _customHint = Text("", "Faint");
