@@ -97,33 +97,31 @@ public class GameTests
         using var t = new TempDir();
         var s = Settings();
         var pads = EngineSwitches.All.Single(x => x.Name == "SDL_JOYSTICK_HIDAPI_PS3");
-        var budget = EngineSwitches.All.Single(x => x.Kind == SwitchKind.Number);
-        var dlss = EngineSwitches.All.Single(x => x.Kind == SwitchKind.Choice);
+        var db = EngineSwitches.All.Single(x => x.Name == "SDL_GAMECONTROLLERCONFIG_FILE");
+
+        // Each switch's default is what the game gets while it is unchanged.
+        var plain = GameEnvironment.Build(s);
+        Assert.All(EngineSwitches.All, x => Assert.Equal(x.Default, plain.GetValueOrDefault(x.Name, "")));
 
         EngineSwitches.Set(s, pads, pads.Off);
-        EngineSwitches.Set(s, budget, EngineSwitches.Format(budget, 60));
-        EngineSwitches.Set(s, dlss, "e");
-        EngineSwitches.Set(s, dlss, dlss.Default);
-        Assert.Equal(new[] { (budget.Name, "60"), (pads.Name, "0") }, EngineSwitches.Changed(s));
-        Assert.DoesNotContain(dlss.Name, s.Map("engine_switches").Keys);
-        Assert.Equal(60, EngineSwitches.NumberOf(s, budget));
+        EngineSwitches.Set(s, db, t["pads.txt"]);
+        EngineSwitches.Set(s, db, db.Default);
+        Assert.Equal(new[] { (pads.Name, "0") }, EngineSwitches.Changed(s));
+        Assert.DoesNotContain(db.Name, s.Map("engine_switches").Keys);
 
         // The switches come after the launcher's own SDL hints and settings, so they win over them.
         var env = GameEnvironment.Build(s);
         Assert.Equal("0", env[pads.Name]);
-        Assert.Equal("60", env[budget.Name]);
-        Assert.False(env.ContainsKey(dlss.Name));
+        Assert.False(env.ContainsKey(db.Name));
 
-        s.Set("extra_env", budget.Name + "=70");
-        Assert.Equal("70", GameEnvironment.Build(s)[budget.Name]);
+        s.Set("extra_env", pads.Name + "=2");
+        Assert.Equal("2", GameEnvironment.Build(s)[pads.Name]);
         s.Set("extra_env", "");
         s.Set("safe_mode_next", true);
-        var safe = GameEnvironment.Build(s);
-        Assert.Equal(("1", "0"), (safe[pads.Name], safe[budget.Name]));
+        Assert.Equal("1", GameEnvironment.Build(s)[pads.Name]);
 
         EngineSwitches.ResetAll(s);
         Assert.Empty(EngineSwitches.Changed(s));
-        Assert.Equal(EngineSwitches.DefaultNumber(budget), EngineSwitches.NumberOf(s, budget));
     }
 
     [Fact]

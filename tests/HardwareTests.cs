@@ -22,21 +22,27 @@ public class HardwareTests
     public void RecommendedChangesApplyToTheSettings()
     {
         using var dir = new TempDir();
-        var (s, ini) = Setup(dir, "upscaler=fsr4\noutput_res=1920x1080\n");
+        var (s, ini) = Setup(dir, "upscaler=fsr4\npreset=0\noutput_res=1920x1080\n");
         s.Set("draw_pipe", "0");
         s.Set("exp_vram_budget", false);
-        var hw = new Hardware("NVIDIA GeForce RTX 3070", 8192, 16, 32768, 2560, 1440);
+        // 12 GB of RAM is enough at 1080p and short at the 4K screen's size: one run says both.
+        var hw = new Hardware("NVIDIA GeForce RTX 3070", 8192, 16, 12288, 3840, 2160);
 
         var changes = hw.Recommend(s, ini);
         Assert.Equal(
             ["Upscaler: FSR 4 → DLSS (NVIDIA RTX)", "Two-stage GPU pipeline: Off → On",
-             "Use more VRAM for textures: Off → On", "Output resolution: 1920 × 1080 → 2560 × 1440"],
+             "Use more VRAM for textures: Off → On", "Output resolution: 1920 × 1080 → 3840 × 2160",
+             "Live resolution: Off (faster) → On"],
             changes.Select(c => $"{c.Label}: {c.From} → {c.To}"));
         foreach (var c in changes) c.Apply();
 
-        Assert.Equal(("dlss", "1", true, "2560x1440"),
-            (ini.Get("upscaler"), s.Str("draw_pipe"), s.Bool("exp_vram_budget"), ini.Get("output_res")));
+        Assert.Equal(("dlss", "1", true, "3840x2160", "1"),
+            (ini.Get("upscaler"), s.Str("draw_pipe"), s.Bool("exp_vram_budget"), ini.Get("output_res"), ini.Get("live_resolution")));
         Assert.Empty(hw.Recommend(s, ini));
+
+        // A custom size, stored as WxH like any other, is the player's own.
+        ini.Set("output_res", "2000x900");
+        Assert.Empty(new Hardware("NVIDIA GeForce RTX 3070", 8192, 16, 32768, 2560, 1440).Recommend(s, ini));
     }
 
     [Fact]

@@ -25,11 +25,17 @@ public class SavesTests
         string alex = GameEnvironment.UserDir(s);
         Assert.Equal(Path.Combine(t["saves"], "profiles", "Alex"), alex);
         t.File("saves/profiles/Alex/savedata/userdata0000", "mine");
+        Assert.NotNull(SaveBackups.Create(s));
+        SessionStats.AddPlaytime(s, "alex", TimeSpan.FromMinutes(5));
 
+        // The backups and the play time follow the new name; the old name keeps neither.
         PlayerProfiles.Rename(s, "Alex", "Sam");
         Assert.Equal("Sam", PlayerProfiles.Current(s));
         Assert.Equal("mine", File.ReadAllText(Path.Combine(GameEnvironment.UserDir(s), "savedata", "userdata0000")));
         Assert.False(Directory.Exists(alex));
+        Assert.Single(SaveBackups.List(s));
+        Assert.Empty(SaveBackups.ListIn(SaveBackups.Folder(s, "Alex")));
+        Assert.Equal((5, 0), (SessionStats.Playtime(s, "Sam").TotalMinutes, SessionStats.Playtime(s, "Alex").TotalMinutes));
         Assert.Equal(new[] { "Main", "Sam" }, PlayerProfiles.All(s));
 
         // A folder already there under the new name stops the rename before the list changes.

@@ -16,23 +16,13 @@ public static class EngineSwitches
         ["Graphics", "Performance", "Memory and VRAM", "Upscalers", "Online", "Input", "Sound", "Game fixes", "Diagnostics and logs"];
 
     /// <summary>
-    /// Only variables the launcher's own code names, each at the default that code implies,
-    /// since a wrong default would be passed as a change.
+    /// Only variables the launcher's own code names and nothing else sets, each at the default
+    /// that code implies, since a wrong default would be passed as a change. A variable that Build
+    /// sets from another setting is left to that setting: a switch would show a value the game
+    /// does not get.
     /// </summary>
     public static IReadOnlyList<EngineSwitch> All { get; } =
     [
-        // The Graphics page's VRAM budget: up to 80% of the card when Build leaves this unset,
-        // about 40% when it sets 0.
-        new("BB_GC_PRESSURE_PERCENT", "Memory and VRAM", SwitchKind.Number, "VRAM budget",
-            "How much of the graphics card's memory textures may fill before they are let go; at 0 about 40%", "80")
-            { Min = 0, Max = 100, Step = 5, Unit = "%" },
-        // "k" and unset leave the engine's own preset in place (Build).
-        new("BB_DLSS_PRESET", "Upscalers", SwitchKind.Choice, "DLSS model", "Which NVIDIA model DLSS runs", "k")
-            { Options = Choices.DlssModels },
-        // Looked for the same way on the Graphics page: this folder first, then the engine's.
-        new("BB_FSR411_DIR", "Upscalers", SwitchKind.Text, "FSR 4.1.1 folder",
-            "The folder with FSR 4.1.1's shader files, when they are not in the engine folder", "")
-            { Placeholder = "fsr4_411 in the engine folder" },
         // Build's SDL hints turn this on for every start.
         new("SDL_JOYSTICK_HIDAPI_PS3", "Input", SwitchKind.Toggle, "PS3 controllers",
             "PS3 controllers through SDL's own driver", "1"),

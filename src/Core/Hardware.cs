@@ -93,16 +93,22 @@ public sealed class Hardware
             changes.Add(new("Use more VRAM for textures", "Off", "On", () => s.Set("exp_vram_budget", true)));
 
         // The output resolution matches the screen when the list has that size; "auto" already
-        // follows the screen and a custom size is the player's own.
+        // follows the screen and a custom size (the Display page stores it as WxH, so any size
+        // the list lacks) is the player's own.
         string output = ini.Get("output_res");
         string screen = $"{ScreenWidth}x{ScreenHeight}";
         if (output != "auto" && output != Choices.Custom && output != screen
+            && Choices.OutputResolutions.Any(c => c.Value == output)
             && Choices.OutputResolutions.Any(c => c.Value == screen))
+        {
             IniChange("Output resolution", Choices.OutputResolutions, "output_res", screen);
+            output = screen;
+        }
 
         // MemoryCheck's advice: Live resolution On makes a large scene need about 4 GB less, which
-        // matters when RAM alone is short of what the engine takes at start.
-        if (_ramMiB > 0 && ini.Get("live_resolution") != "1" && _ramMiB < MemoryCheck.NeededMiB(ini))
+        // matters when RAM alone is short of what the engine takes at start. Judged at the output
+        // size advised above, so one run gives the whole advice.
+        if (_ramMiB > 0 && ini.Get("live_resolution") != "1" && _ramMiB < MemoryCheck.NeededMiB(ini, output))
             IniChange("Live resolution", Choices.LiveResolution, "live_resolution", "1");
 
         return changes;

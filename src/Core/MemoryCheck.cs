@@ -16,19 +16,20 @@ public static class MemoryCheck
 
     /// <summary>Memory pool the engine reserves for these settings: 5056 MiB, or 9152 MiB when the
     /// render resolution exceeds 1920x1080 and Live resolution is off, plus 1024 MiB.</summary>
-    public static long PoolMiB(IniFile ini) =>
-        ((ini.Get("live_resolution", "") != "1" && LargeScene(ini)
+    public static long PoolMiB(IniFile ini, string? outputRes = null) =>
+        ((ini.Get("live_resolution", "") != "1" && LargeScene(ini, outputRes)
             ? 9152 : 5056) + 1024);
 
-    /// <summary>RAM (physical memory plus page file) the engine needs at start: the pool plus 3 GiB.</summary>
-    public static long NeededMiB(IniFile ini) => PoolMiB(ini) + 3072L;
+    /// <summary>RAM (physical memory plus page file) the engine needs at start: the pool plus 3 GiB.
+    /// <paramref name="outputRes"/> judges another output size than the ini's.</summary>
+    public static long NeededMiB(IniFile ini, string? outputRes = null) => PoolMiB(ini, outputRes) + 3072L;
 
     /// <summary>True when the estimated render resolution exceeds 1920x1080.</summary>
-    private static bool LargeScene(IniFile ini)
+    private static bool LargeScene(IniFile ini, string? outputRes)
     {
         // Example: 3840x2160 with fsr3 and preset 1 (scale 1.5) renders 2560x1440. That is above
         // 1920x1080, so the pool is 9152 + 1024.
-        var (w, h) = Choices.OutputSize(ini.Get("output_res", "1920x1080"));
+        var (w, h) = Choices.OutputSize(outputRes ?? ini.Get("output_res", "1920x1080"));
         var (projW, projH) = (w, h);
         var upscaler = ini.Get("upscaler", "fsr3");
         // Output of exactly 1920x1080, or TAA, counts as small whatever the preset.

@@ -59,12 +59,17 @@ public static class PlayerProfiles
 
     /// <summary>
     /// Moves the profile's folder first, so a failure (the folder in use, the new name taken on
-    /// disk) throws before the list changes. The current profile follows the new name.
+    /// disk) throws before the list changes. Its backups and play time follow it, so Restore
+    /// still lists them and a new profile given the old name starts without them. The current
+    /// profile follows the new name.
     /// </summary>
     public static void Rename(LauncherSettings s, string from, string to)
     {
         string old = Folder(s, from), now = Folder(s, to);
         if (Directory.Exists(old) && old != now) Directory.Move(old, now);
+        (old, now) = (SaveBackups.Folder(s, from), SaveBackups.Folder(s, to));
+        if (Directory.Exists(old) && old != now) Directory.Move(old, now);
+        SessionStats.MovePlaytime(s, from, to);
         Store(s, List(s).Select(p => Names.Equals(p, from) ? to : p));
         if (Names.Equals(Current(s), from)) s.Set("player_profile", to);
     }

@@ -33,9 +33,9 @@ public static class SaveBackups
     public static string SaveData(LauncherSettings s) =>
         Path.Combine(GameEnvironment.UserDir(s), "savedata");
 
-    public static string Folder(LauncherSettings s) =>
+    public static string Folder(LauncherSettings s, string? profile = null) =>
         Path.Combine(GameEnvironment.SavesRoot(s), "launcher-backups",
-            PlayerProfiles.Current(s));
+            profile ?? PlayerProfiles.Current(s));
 
     public static List<Backup> List(LauncherSettings s) => ListIn(Folder(s));
 

@@ -122,6 +122,15 @@ public sealed class SessionStats
     public static void AddPlaytime(LauncherSettings s, string profile, TimeSpan time) =>
         s.Set(Key(profile), (int)Math.Min(int.MaxValue, Playtime(s, profile).TotalSeconds + time.TotalSeconds));
 
+    /// <summary>A renamed profile's playtime moves to its new name; a change of case keeps the one
+    /// key.</summary>
+    public static void MovePlaytime(LauncherSettings s, string from, string to)
+    {
+        if (Key(from) == Key(to)) return;
+        s.Set(Key(to), (int)Playtime(s, from).TotalSeconds);
+        s.Remove(Key(from));
+    }
+
     /// <summary>
     /// Lower-casing makes profile names that differ only in case share one total.
     /// </summary>
