@@ -7,7 +7,10 @@ namespace BloodborneLauncher.Core;
 /// <summary>Talk to the account site: link a device, create an account, leave, come back.</summary>
 public static class HuntersDream
 {
-    public const string Server = "https://accounts.example";
+    /// <summary>The account site; the BB_ACCOUNT_SITE environment variable points the launcher at
+    /// another one (a stand-in on this machine), and unset or empty keeps this one.</summary>
+    public static string Server => Environment.GetEnvironmentVariable("BB_ACCOUNT_SITE") is { Length: > 0 } site
+        ? site : "https://accounts.example";
 
     /// <summary>Set by the BB_ONLINE_PAUSED environment variable ("1") to keep the launcher offline.</summary>
     public static bool OnlinePaused { get; } = Environment.GetEnvironmentVariable("BB_ONLINE_PAUSED") == "1";

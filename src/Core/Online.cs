@@ -22,15 +22,14 @@ public static class Online
 
     /// <summary>
     /// Connects to the game server and to the account site (HuntersDream.Server's host on its
-    /// HTTPS port), both at once. A given accountSite replaces the site's address, so a test can
-    /// stay on this machine.
+    /// port), both at once.
     /// </summary>
-    public static async Task<IEnumerable<Result>> CheckAsync(string server, string? accountSite = null)
+    public static async Task<IEnumerable<Result>> CheckAsync(string server)
     {
         var site = new Uri(HuntersDream.Server);
         return await Task.WhenAll(
             Check("Game server", server),
-            Check("Account site", accountSite ?? $"{site.Host}:{site.Port}"));
+            Check("Account site", $"{site.Host}:{site.Port}"));
     }
 
     /// <summary>A TCP connection within the timeout counts as reachable.</summary>
