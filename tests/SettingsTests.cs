@@ -1,4 +1,12 @@
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.Json.Nodes;
 using BloodborneLauncher.Core;
+using DiscordClient;
+using ReleaseServer;
 using Part = BloodborneLauncher.Core.SharedSettings.Part;
 
 namespace BloodborneLauncher.Tests;
@@ -90,5 +98,90 @@ public class SettingsTests
         Assert.Equal("logo", custom.Image);
         Assert.Equal((new string('b', 32), "https://example.org"), Assert.Single(custom.Buttons));
         Assert.False(custom.Timer);
+    }
+
+    [Fact]
+    public async Task TheReleaseServerListsAndFindsReleasesAndAPackageKeepsWhatThePersonSet()
+    {
+        using var t = new TempDir();
+        t.File("pkg/Lantern Engine.exe", "new launcher");
+        t.File("pkg/engine/host.bin", "new engine");
+        t.File("pkg/bbport.ini", "defaults");
+        t.File("pkg/user/profile.txt", "blank");
+        t.File("releases/v1.1.0/package.json", $$"""{ "engine": "{{Updater.EngineId}}" }""");
+        t.File("releases/v1.1.0/notes.md", "Fixes");
+        ZipFile.CreateFromDirectory(t["pkg"], t["releases/v1.1.0/package.zip"]);
+        t.File("releases/v1.0.0/Lantern.Engine.exe", "old");
+        t.File("releases/v1.2.0-beta.1/Lantern.Engine.exe", "beta");
+        // The stand-in orders releases by the folder's time.
+        foreach (var (tag, day) in new[] { ("v1.0.0", 1), ("v1.1.0", 2), ("v1.2.0-beta.1", 3) })
+            Directory.SetLastWriteTimeUtc(t["releases/" + tag], new DateTime(2025, 1, day, 0, 0, 0, DateTimeKind.Utc));
+
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = Releases.Start(port, t["releases"]);
+        var before = Environment.GetEnvironmentVariable("BB_RELEASES_API");
+        Environment.SetEnvironmentVariable("BB_RELEASES_API", $"http://127.0.0.1:{port}");
+        try
+        {
+            Assert.Equal(["v1.2.0-beta.1", "v1.1.0", "v1.0.0"], (await Updater.AllAsync()).Select(r => r.Tag));
+            var stable = (await Updater.LatestAsync())!;
+            Assert.Equal(("v1.1.0", "Fixes"), (stable.Tag, stable.Notes));
+            Assert.Equal("v1.2.0-beta.1", (await Updater.LatestAsync(beta: true))!.Tag);
+            Assert.Equal(Updater.EngineId, await Updater.RemoteEngineAsync(stable));
+
+            // InstallAsync replaces the folder of the running exe (here the test host's) and starts
+            // it again, so its steps run here, in its order, on a made launcher folder.
+            t.File("launcher/Lantern Engine.exe", "old launcher");
+            t.File("launcher/engine/host.bin", "old engine");
+            t.File("launcher/bbport.ini", "mine");
+            t.File("launcher/user/profile.txt", "mine");
+            var skipped = new List<string>();
+            await (Task)Step("DownloadAsync", stable.ZipUrl, t["package.zip"], stable.ZipSize, null)!;
+            Step("Extract", t["package.zip"], t["unpacked"], skipped);
+            Step("CopyPackage", t["unpacked"], t["launcher"], t["launcher/Lantern Engine.exe"], skipped);
+            Assert.Equal(["new launcher", "new engine", "mine", "mine"],
+                new[] { "Lantern Engine.exe", "engine/host.bin", "bbport.ini", "user/profile.txt" }.Select(f => File.ReadAllText(t["launcher/" + f])));
+            Assert.Empty(skipped);
+        }
+        finally { Environment.SetEnvironmentVariable("BB_RELEASES_API", before); }
+    }
+
+    /// <summary>One of Updater's private install steps.</summary>
+    private static object? Step(string name, params object?[] args) =>
+        typeof(Updater).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
+
+    [Fact]
+    public async Task TheDiscordStatusShowsInTheClientAndClearsWhenTurnedOff()
+    {
+        using var t = new TempDir();
+        // The pipe is a socket in the temp folder on this OS; the test's own keeps it apart from a
+        // stand-in already running.
+        var before = Environment.GetEnvironmentVariable("TMPDIR");
+        Environment.SetEnvironmentVariable("TMPDIR", t.Root);
+        using var stop = new CancellationTokenSource();
+        var shown = new BlockingCollection<JsonObject?>();
+        var serving = Presence.ServeAsync("discord-ipc-0", shown.Add, stop.Token);
+        try
+        {
+            var s = Settings(("discord_status", "lantern"));
+            DiscordPresence.Update(s, true, DateTime.UtcNow);
+            Assert.True(shown.TryTake(out var status, 5000));
+            Assert.Equal((Updater.CurrentLabel, "logo"), ((string?)status!["state"], (string?)status["assets"]!["large_image"]));
+
+            s.Set("discord_status", "off");
+            DiscordPresence.Update(s, true, null);
+            Assert.True(shown.TryTake(out var cleared, 5000));
+            Assert.Null(cleared);
+        }
+        finally
+        {
+            stop.Cancel();
+            // The stand-in ends before the temp folder is put back, so it opens no pipe elsewhere.
+            await serving.ContinueWith(_ => { });
+            Environment.SetEnvironmentVariable("TMPDIR", before);
+        }
     }
 }

@@ -42,6 +42,11 @@ public static partial class Updater
 
     public static string ReleasesPage => $"https://github.com/{Repository}/releases";
 
+    /// <summary>The releases API's base. BB_RELEASES_API points it at another server (the stand-in
+    /// under stubs/); unset or empty keeps GitHub's. Read at each use so a test can set it.</summary>
+    private static string Api => Environment.GetEnvironmentVariable("BB_RELEASES_API") is { Length: > 0 } api
+        ? api.TrimEnd('/') : "https://api.github.com";
+
     /// <summary>This build. The beta counter is its own field.</summary>
     public static Version Current
     {
@@ -115,8 +120,8 @@ public static partial class Updater
     {
         using var http = Client(TimeSpan.FromSeconds(10));
         using var response = await http.GetAsync(beta
-            ? $"https://api.github.com/repos/{Repository}/releases?per_page=30"
-            : $"https://api.github.com/repos/{Repository}/releases/latest");
+            ? $"{Api}/repos/{Repository}/releases?per_page=30"
+            : $"{Api}/repos/{Repository}/releases/latest");
         if (response.StatusCode == HttpStatusCode.NotFound) return null;
         response.EnsureSuccessStatusCode();
         using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
@@ -135,7 +140,7 @@ public static partial class Updater
     public static async Task<IReadOnlyList<Release>> AllAsync()
     {
         using var http = Client(TimeSpan.FromSeconds(15));
-        using var response = await http.GetAsync($"https://api.github.com/repos/{Repository}/releases?per_page=100");
+        using var response = await http.GetAsync($"{Api}/repos/{Repository}/releases?per_page=100");
         response.EnsureSuccessStatusCode();
         using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         var list = new List<Release>();
