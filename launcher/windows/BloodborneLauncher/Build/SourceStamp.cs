@@ -15,7 +15,7 @@ public static class SourceStamp {
     public const string SharedFolder    = "Shared";
     public const string AppFolder       = "LauncherApp";       // the fallback when install.txt names none
     public const string StampName       = "build-stamp.json";
-    public const string LauncherExe     = "Bloodborne Launcher.exe";
+    public const string LauncherExe     = "Lantern Engine.exe";        // Updater.ExeName
     public const string BuilderExe      = "Build Launcher.exe";
 
     public sealed class Stamp {
