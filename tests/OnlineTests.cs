@@ -64,15 +64,6 @@ public class OnlineTests
         finally { Environment.SetEnvironmentVariable("BB_ACCOUNT_SITE", null); }
     }
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     [Fact]
     public void GameServerIsTheConfiguredOneOrShadNet()
     {

@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using BloodborneLauncher.Core;
@@ -117,10 +115,7 @@ public class SettingsTests
         foreach (var (tag, day) in new[] { ("v1.0.0", 1), ("v1.1.0", 2), ("v1.2.0-beta.1", 3) })
             Directory.SetLastWriteTimeUtc(t["releases/" + tag], new DateTime(2025, 1, day, 0, 0, 0, DateTimeKind.Utc));
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = FreePort();
         using var server = Releases.Start(port, t["releases"]);
         var before = Environment.GetEnvironmentVariable("BB_RELEASES_API");
         Environment.SetEnvironmentVariable("BB_RELEASES_API", $"http://127.0.0.1:{port}");

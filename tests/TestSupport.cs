@@ -48,4 +48,14 @@ public static class Fixtures
         foreach (var (key, value) in values) s.Set(key, value);
         return s;
     }
+
+    /// <summary>A port on 127.0.0.1 that nothing listens on, for a stand-in to take or a check to find closed.</summary>
+    public static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 }
