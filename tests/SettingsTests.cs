@@ -158,7 +158,7 @@ public class SettingsTests
         Environment.SetEnvironmentVariable("TMPDIR", t.Root);
         using var stop = new CancellationTokenSource();
         var shown = new BlockingCollection<JsonObject?>();
-        var serving = Presence.ServeAsync("discord-ipc-0", shown.Add, stop.Token);
+        var serving = Presence.ServeAsync("discord-ipc-0", (_, activity) => shown.Add(activity), stop.Token);
         try
         {
             var s = Settings(("discord_status", "lantern"));

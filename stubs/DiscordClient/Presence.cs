@@ -13,40 +13,54 @@ namespace DiscordClient;
 /// </summary>
 public static class Presence
 {
-    /// <summary>Takes one connection after another on the pipe until cancelled. Each status set
-    /// goes to <paramref name="shown"/>: the activity, or null when it was cleared.</summary>
-    public static async Task ServeAsync(string pipeName, Action<JsonObject?> shown, CancellationToken token)
+    /// <summary>Takes connections on the pipe until cancelled, several at once as the client does,
+    /// since the launcher opens its next one (under another application) as it closes the last.
+    /// Each status set goes to <paramref name="shown"/> with the application id its connection's
+    /// handshake gave: the activity, or null when it was cleared.</summary>
+    public static async Task ServeAsync(string pipeName, Action<string?, JsonObject?> shown, CancellationToken token)
     {
         while (true)
         {
-            await using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1,
+            var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                 PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            await pipe.WaitForConnectionAsync(token);
-            try
-            {
-                while (await ReadAsync(pipe, token) is ({ } opcode, var body))
-                {
-                    // Opcode 0 is the handshake; it is met with the ready event the launcher waits for.
-                    if (opcode == 0)
-                    {
-                        await WriteAsync(pipe, new JsonObject { ["cmd"] = "DISPATCH", ["evt"] = "READY", ["data"] = new JsonObject { ["v"] = 1 } }, token);
-                        continue;
-                    }
-                    var activity = body?["args"]?["activity"] as JsonObject;
-                    if ((string?)body?["cmd"] == "SET_ACTIVITY") shown(activity);
-                    // The reply carries the request's nonce, which is how a caller matches it.
-                    await WriteAsync(pipe, new JsonObject
-                    {
-                        ["cmd"] = body?["cmd"]?.DeepClone(),
-                        ["data"] = activity?.DeepClone(),
-                        ["evt"] = null,
-                        ["nonce"] = body?["nonce"]?.DeepClone(),
-                    }, token);
-                }
-            }
-            // The launcher closed the pipe mid-frame; the next connection is taken all the same.
-            catch (IOException) { }
+            try { await pipe.WaitForConnectionAsync(token); }
+            catch { await pipe.DisposeAsync(); throw; }
+            // Served on its own, so the next instance listens at once.
+            _ = ConnectionAsync(pipe, shown, token);
         }
+    }
+
+    /// <summary>Answers one connection's frames until it closes or the stand-in stops.</summary>
+    private static async Task ConnectionAsync(NamedPipeServerStream pipe, Action<string?, JsonObject?> shown, CancellationToken token)
+    {
+        await using var _ = pipe;
+        string? app = null;
+        try
+        {
+            while (await ReadAsync(pipe, token) is ({ } opcode, var body))
+            {
+                // Opcode 0 is the handshake; it names the application and is met with the ready
+                // event the launcher waits for.
+                if (opcode == 0)
+                {
+                    app = (string?)body?["client_id"];
+                    await WriteAsync(pipe, new JsonObject { ["cmd"] = "DISPATCH", ["evt"] = "READY", ["data"] = new JsonObject { ["v"] = 1 } }, token);
+                    continue;
+                }
+                var activity = body?["args"]?["activity"] as JsonObject;
+                if ((string?)body?["cmd"] == "SET_ACTIVITY") shown(app, activity);
+                // The reply carries the request's nonce, which is how a caller matches it.
+                await WriteAsync(pipe, new JsonObject
+                {
+                    ["cmd"] = body?["cmd"]?.DeepClone(),
+                    ["data"] = activity?.DeepClone(),
+                    ["evt"] = null,
+                    ["nonce"] = body?["nonce"]?.DeepClone(),
+                }, token);
+            }
+        }
+        // The launcher closed the pipe mid-frame, or the stand-in is stopping.
+        catch (Exception e) when (e is IOException or OperationCanceledException) { }
     }
 
     /// <summary>One frame, or null when the other end closed the pipe between frames.</summary>

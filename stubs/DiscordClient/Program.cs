@@ -11,7 +11,7 @@ public static class Program
     {
         Console.WriteLine($"Listening on {PipeName}");
         await Presence.ServeAsync(PipeName,
-            activity => Console.WriteLine(activity is null ? "Status cleared" : "Status: " + activity.ToJsonString()),
+            (app, activity) => Console.WriteLine(activity is null ? $"Status cleared under {app}" : $"Status under {app}: " + activity.ToJsonString()),
             CancellationToken.None);
     }
 }

@@ -13,6 +13,19 @@ public static class Program
 {
     public static int Main(string[] args)
     {
+        int code = Run(args);
+        // Rebuild starts this in a console window of its own, which closes when it ends; a failure
+        // waits there to be read. From a terminal (no --wait-pid) it ends at once.
+        if (code != 0 && args.Contains("--wait-pid"))
+        {
+            Console.WriteLine("Press Enter to close this window");
+            Console.ReadLine();
+        }
+        return code;
+    }
+
+    private static int Run(string[] args)
+    {
         int waitPid = 0;
         bool force = false;
         for (int i = 0; i < args.Length; i++)
@@ -52,13 +65,17 @@ public static class Program
         string launcherHash = SourceStamp.Compute(sources, SourceStamp.LauncherProject);
         string builderHash = SourceStamp.Compute(sources, SourceStamp.BuilderProject);
         var stamp = SourceStamp.Read(appDir);
-        if (!force && stamp.Launcher == launcherHash && stamp.Builder == builderHash)
+        // A run from the app folder cannot replace its own files, so it builds the launcher alone,
+        // is judged on that alone, and leaves the builder's hash as it was for a run from the
+        // repository to find out of date.
+        bool withBuilder = !SameFolder(AppContext.BaseDirectory, appDir);
+        if (!force && stamp.Launcher == launcherHash && (!withBuilder || stamp.Builder == builderHash))
             Console.WriteLine("The app folder is up to date with the sources: nothing to build");
-        else if (!Build(sources, appDir))
+        else if (!Build(sources, appDir, withBuilder))
             return 1;
         else
         {
-            SourceStamp.Write(appDir, new SourceStamp.Stamp { Launcher = launcherHash, Builder = builderHash, Source = sources, Built = DateTime.UtcNow });
+            SourceStamp.Write(appDir, new SourceStamp.Stamp { Launcher = launcherHash, Builder = withBuilder ? builderHash : stamp.Builder, Source = sources, Built = DateTime.UtcNow });
             Console.WriteLine($"Stamp written: {SourceStamp.StampName}");
         }
 
@@ -74,14 +91,14 @@ public static class Program
     }
 
     /// <summary>
-    /// Publishes the launcher, and this builder unless it runs from the app folder itself (it
-    /// cannot replace its own files, and elsewhere the launcher's Rebuild finds the copy there).
+    /// Publishes the launcher, and this builder too when <paramref name="withBuilder"/> (not when it runs
+    /// from the app folder itself; elsewhere the launcher's Rebuild finds the copy there).
     /// Both go to a folder of their own first, so a failed build leaves the app folder as it was.
     /// </summary>
-    private static bool Build(string sources, string appDir)
+    private static bool Build(string sources, string appDir, bool withBuilder)
     {
         var projects = new List<string> { SourceStamp.LauncherProject };
-        if (!SameFolder(AppContext.BaseDirectory, appDir)) projects.Add(SourceStamp.BuilderProject);
+        if (withBuilder) projects.Add(SourceStamp.BuilderProject);
         var staging = Directory.CreateTempSubdirectory("launcher-build-").FullName;
         try
         {
