@@ -52,7 +52,7 @@ public class ControlsTests
     }
 
     [Fact]
-    public void ProfileWithPadPartExportsAndImports()
+    public async Task ProfileWithPadPartExportsAndImports()
     {
         using var dir = new TempDir();
         var ini = new IniFile();
@@ -75,5 +75,21 @@ public class ControlsTests
         Assert.Equal("x", PadMap.Main(other, "triangle"));
         Assert.Equal("y", PadMap.Main(other, "square"));
         Assert.Equal(parsed.Profile.Pad, PadMap.Current(other));
+
+        // A link whose server sends its headers and then stalls the body ends within the download's
+        // twelve seconds instead of hanging.
+        var server = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            using var client = await server.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            await stream.ReadAsync(new byte[4096]);
+            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\n{"u8.ToArray());
+            await Task.Delay(TimeSpan.FromSeconds(40));
+        });
+        var link = $"http://127.0.0.1:{((System.Net.IPEndPoint)server.LocalEndpoint).Port}/profile";
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ControlProfiles.DownloadAsync(link).WaitAsync(TimeSpan.FromSeconds(30)));
+        server.Stop();
     }
 }

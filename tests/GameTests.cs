@@ -57,6 +57,11 @@ public class GameTests
         s.Set("extra_env", "BB_FPS=30 =x");
         var env = GameEnvironment.Build(s);
         Assert.Equal(("30", "120", "0", "0"), (env["BB_FPS"], env["BB_FPS_LIMIT"], env["BB_VBLANK_HZ"], env["BB_MODS_ENABLED"]));
+        // Safe mode leaves out the experimental features that are switched on.
+        s.Set("exp_sharp_ui", true);
+        s.Set("exp_sfx_workaround", true);
+        s.Set("safe_mode_next", true);
+        Assert.DoesNotContain(GameEnvironment.Build(s).Keys, k => k is "BB_SHARP_UI" or "BB_SFX_WORKAROUND");
 
         s.Set("custom_command", " ");
         Assert.Contains("No custom command", runner.Start(s));

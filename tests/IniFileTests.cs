@@ -36,4 +36,20 @@ public class IniFileTests
 
         Assert.Equal(["sharpen=0", "show_fps=0"], File.ReadAllLines(path)[..2]);
     }
+
+    [Fact]
+    public void AFileThatCannotBeReadIsNotRewrittenAndTheChangeWaits()
+    {
+        using var dir = new TempDir();
+        var path = dir.File(Path.GetRelativePath(dir.Root, Paths.IniPath), "# mine\nsharpen=1\nmy_key=x\n");
+        var ini = new IniFile();
+        ini.Load();
+        ini.Set("sharpen", "0");
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(ini.Save);
+        Assert.Equal("# mine\nsharpen=1\nmy_key=x\n", File.ReadAllText(path));
+
+        ini.Save();
+        Assert.Equal(["# mine", "sharpen=0", "my_key=x"], File.ReadAllLines(path)[..3]);
+    }
 }

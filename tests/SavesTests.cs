@@ -53,7 +53,7 @@ public class SavesTests
     {
         using var t = new TempDir();
         var s = Settings(t);
-        for (int i = 0; i < SaveBackups.Keep; i++) Directory.CreateDirectory(Path.Combine(SaveBackups.Folder(s), $"2020-01-{i + 1:00}_00-00-00"));
+        for (int i = 0; i < SaveBackups.Keep; i++) t.File($"saves/launcher-backups/Main/2020-01-{i + 1:00}_00-00-00/savedata/1/userdata0000", $"old {i + 1}");
         Directory.CreateDirectory(Path.Combine(SaveBackups.Folder(s), "not-a-backup"));
         var save = t.File("saves/savedata/1/userdata0000", "first");
 
@@ -65,9 +65,10 @@ public class SavesTests
         Assert.Equal(made, list[0].Dir);
         Assert.DoesNotContain(list, b => b.When.Day == 1 && b.When.Year == 2020);
 
+        // The oldest of a full set: the copy made before the restore prunes it, after it is taken.
         File.WriteAllText(save, "second");
-        SaveBackups.Restore(s, list[0]);
-        Assert.Equal("first", File.ReadAllText(save));
+        SaveBackups.Restore(s, list[^1]);
+        Assert.Equal("old 2", File.ReadAllText(save));
         var before = SaveBackups.List(s).Single(b => b.MadeBeforeRestore);
         Assert.Equal("second", File.ReadAllText(Path.Combine(before.Dir, "savedata", "1", "userdata0000")));
     }

@@ -290,24 +290,26 @@ public static class ControlProfiles
     {
         var url = RawUrl(link);
         // Each download uses its own client, which is disposed afterwards. Twelve seconds covers
-        // the whole request.
+        // the whole request: the client's timeout ends with the headers, so the body is read under
+        // the same limit.
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
+        using var limit = new CancellationTokenSource(http.Timeout);
         http.DefaultRequestHeaders.UserAgent.ParseAdd("BloodborneLauncher/1.0");
         // Only headers are awaited here, so the size checks can run before the body is read.
-        using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+        using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, limit.Token);
         if (!response.IsSuccessStatusCode)
             throw new FormatException($"The link answered {(int)response.StatusCode} {response.ReasonPhrase}.");
         // A missing Content-Length is null, and a null compared with > is false. Such a response
         // is not refused here; the bounded read below catches it instead.
         if (response.Content.Headers.ContentLength > MaxBytes)
             throw new FormatException("That link is too large to be a control profile.");
-        using var stream = await response.Content.ReadAsStreamAsync();
+        using var stream = await response.Content.ReadAsStreamAsync(limit.Token);
         var buffer = new byte[MaxBytes + 1];
         int read = 0;
         // Read up to MaxBytes + 1 bytes so an oversized body shows up even when no Content-Length
         // was sent. Read ends only when the buffer is full or the stream ends. A 70,000-byte body
         // stops at 65,537 bytes and is refused below.
-        for (int n; read < buffer.Length && (n = await stream.ReadAsync(buffer.AsMemory(read))) > 0; read += n) { }
+        for (int n; read < buffer.Length && (n = await stream.ReadAsync(buffer.AsMemory(read), limit.Token)) > 0; read += n) { }
         if (read > MaxBytes) throw new FormatException("That link is too large to be a control profile.");
         string text = Encoding.UTF8.GetString(buffer, 0, read);
         // Paste sites answer a non-raw page with HTML. A leading '<' after whitespace is treated

@@ -304,6 +304,8 @@ public static class GameEnvironment
             env.Remove("BB_FAST_LOADING");
             env.Remove("BB_HOT_PAGES");
             env.Remove("BB_CAMERA_FIX");
+            env.Remove("BB_SHARP_UI");
+            env.Remove("BB_SFX_WORKAROUND");
             env["BB_PRECISE_PACING"] = "0";
             env["BB_IMAGE_WRITEBACK_GC"] = "0";
             env["BB_GC_PRESSURE_PERCENT"] = "0";

@@ -110,9 +110,10 @@ public sealed class GameRunner
         psi.StandardOutputEncoding = Encoding.UTF8;
         psi.StandardErrorEncoding  = Encoding.UTF8;
 
+        Process? process = null;
         try
         {
-            var process = new Process { StartInfo = psi };
+            process = new Process { StartInfo = psi };
 
             // Opened before Start() so the first lines are not lost.
             OpenLog();
@@ -131,6 +132,7 @@ public sealed class GameRunner
                 // Cleared before Exited fires, so a handler that calls Start again is not refused
                 // as already running.
                 _process = null;
+                process.Dispose();
                 CloseLog();
                 Exited?.Invoke(code);
             };
@@ -151,6 +153,7 @@ public sealed class GameRunner
         catch (Exception ex)
         {
             _process = null;
+            process?.Dispose();
             CloseLog();
             return $"Could not start: {ex.Message}";
         }
@@ -221,7 +224,9 @@ public sealed class GameRunner
             // seconds before the kill.
             int wait = asked ? 6000 : 1500;
 
-            var all = new List<Task> { p.WaitForExitAsync() };
+            // The exit handler disposes the game's process, which can happen at any moment here.
+            var all = new List<Task>();
+            try { all.Add(p.WaitForExitAsync()); } catch { }
             foreach (var x in probes) try { all.Add(x.WaitForExitAsync()); } catch { }
 
             await Task.WhenAny(Task.WhenAll(all), Task.Delay(wait)).ConfigureAwait(false);

@@ -34,6 +34,8 @@ public sealed class IniFile
     /// file and takes everything else from disk.
     /// </summary>
     private readonly HashSet<string> _changed = new(StringComparer.Ordinal);
+    /// <summary>Why the last Load could not read a file that exists; Save then leaves the file alone.</summary>
+    private Exception? _readError;
 
     public void Load()
     {
@@ -44,18 +46,20 @@ public sealed class IniFile
         foreach (var (k, v) in Defaults) _values[k] = v;
         foreach (var e in Choices.Effects) _values[e.Key] = e.On ? "1" : "0";
         _lines = [];
+        _readError = null;
         try
         {
             if (File.Exists(Paths.IniPath)) _lines = File.ReadAllLines(Paths.IniPath).ToList();
         }
-        catch { }
+        catch (Exception e) { _readError = e; }
+        var read = new HashSet<string>(StringComparer.Ordinal);
         foreach (string raw in _lines)
         {
             // The value is everything after the first '=', so a value may itself contain '='. If a
-            // key appears twice, the later line wins in memory.
+            // key appears twice, the first line wins, as it does in bbport.
             if (!raw.Contains('=') || raw.TrimStart().StartsWith('#')) continue;
             int i = raw.IndexOf('=');
-            _values[raw[..i].Trim()] = raw[(i + 1)..].Trim();
+            if (read.Add(raw[..i].Trim())) _values[raw[..i].Trim()] = raw[(i + 1)..].Trim();
         }
     }
 
@@ -69,6 +73,13 @@ public sealed class IniFile
         // before our own changes go back on top.
         Load();
         foreach (var (key, value) in take) _values[key] = value!;
+        // A file that exists but could not be read would be rewritten with defaults only; it is
+        // left alone, and our changes wait for the next Save.
+        if (_readError is { } unread)
+        {
+            _changed.UnionWith(take.Keys);
+            throw new IOException($"{Paths.IniPath} could not be read, so it was not rewritten: {unread.Message}", unread);
+        }
         var written = new HashSet<string>(StringComparer.Ordinal);
         var lines = new List<string>();
         foreach (string raw in _lines)

@@ -16,9 +16,10 @@ namespace BloodborneLauncher.Core;
 /// • Under the OLD name: copies itself to Lantern Engine.exe, but only if that file is missing, is
 ///   smaller than a full launcher, or is older than this one. Then it starts Lantern Engine.exe with
 ///   the same arguments and returns true.
-/// • Under the NEW name: repoints the shortcuts that still target Bloodborne Launcher.exe and
-///   deletes that file. If the old file is a full launcher or shortcuts need fixing, a small progress
-///   window shows this. Otherwise the old file is removed quietly in the background.
+/// • Under the NEW name: repoints the shortcuts that still target Bloodborne Launcher.exe and,
+///   once they all point at the new file, deletes that file. If the old file is a full launcher or
+///   shortcuts need fixing, a small progress window shows this. Otherwise the old file is removed
+///   quietly in the background.
 ///
 /// A file under a megabyte counts as a forwarder, not as a full launcher.
 /// </summary>
@@ -69,13 +70,16 @@ public static partial class LanternRename
             var links = Shortcuts.Pointing(old);
             var steps = new List<(string, Action)>();
 
+            // A shortcut that could not be saved keeps the old file, so it still starts the launcher
+            // and is tried again on the next start.
+            bool kept = false;
             // The window describes each step as the user sees it.
             if (links.Count > 0)
                 steps.Add(($"Pointing {links.Count} shortcut(s) at Lantern Engine.exe",
-                    () => Shortcuts.Retarget(links, renamed)));
+                    () => kept = !Shortcuts.Retarget(links, renamed)));
 
             steps.Add(("Removing Bloodborne Launcher.exe",
-                () => Retry(() => File.Delete(old), 40)));
+                () => { if (!kept) Retry(() => File.Delete(old), 40); }));
 
             // The window appears only when there is something to see. Otherwise the old file is
             // removed quietly in the background.
@@ -183,11 +187,12 @@ public static partial class LanternRename
         /// <summary>
         /// Repoints the shortcuts and sets their icons. Changing TargetPath alone is not enough: the
         /// icon is stored separately and would still point at the old file. Name and description are
-        /// left alone.
+        /// left alone. False when any of them could not be saved.
         /// </summary>
-        public static void Retarget(List<string> links, string target)
+        public static bool Retarget(List<string> links, string target)
         {
-            dynamic? shell = Shell(); if (shell is null) return;
+            dynamic? shell = Shell(); if (shell is null) return false;
+            bool all = true;
             foreach (var lnk in links)
             {
                 try
@@ -200,8 +205,9 @@ public static partial class LanternRename
                     s.IconLocation = target + ",0";
                     s.Save();
                 }
-                catch { }
+                catch { all = false; }
             }
+            return all;
         }
 
         /// <summary>

@@ -125,10 +125,6 @@ public static class SaveBackups
         if (!Directory.Exists(save))
             throw new DirectoryNotFoundException("This backup has no savedata folder.");
 
-        // Runs before the live saves are touched; a null result here means there was nothing to
-        // keep.
-        Create(s, beforeRestore: true);
-
         // Stage BESIDE the target, so the real saves are only touched at the
         // very end, when the new saves are already complete.
         var dest = SaveData(s);
@@ -137,6 +133,10 @@ public static class SaveBackups
         // folder.
         if (Directory.Exists(staging)) Directory.Delete(staging, true);
         Copy(save, staging);
+
+        // Runs before the live saves are touched; a null result here means there was nothing to
+        // keep. It comes after the staging copy, because its pruning can delete the chosen backup.
+        Create(s, beforeRestore: true);
         // The delete is the first step that changes live saves, and it happens only after the
         // staging copy finished.
         if (Directory.Exists(dest)) Directory.Delete(dest, true);

@@ -841,7 +841,7 @@ public sealed class ControlsPage : LauncherPage
         // With no match, the last chosen name is used, or "My controls" when there is none.
         var name = match?.Name ?? (S.Str("controls_profile") is { Length: > 0 } chosen ? chosen : "My controls");
         return new ControlProfiles.Profile(name, match?.Author ?? S.Str("profile_author"),
-            match?.Description ?? "", ControlProfiles.Current(Ini), false, "", PadMap.Current(Ini));
+            match?.Description ?? "", ControlProfiles.Current(Ini), match?.BuiltIn ?? false, "", PadMap.Current(Ini));
     }
 
     private void SaveProfile()

@@ -44,9 +44,9 @@ public static class LauncherTheme
     public static Color? ParseColour(string text)
     {
         text = text.Trim();
-        // An 8-character value is taken as #AARRGGBB, and the alpha is thrown away below anyway.
-        // Any other length goes to the converter as written.
-        if (text.Length is 6 or 8 && !text.StartsWith('#'))
+        // An 8-digit value is taken as #AARRGGBB, and the alpha is thrown away below anyway.
+        // Anything else, such as a colour name, goes to the converter as written.
+        if (text.Length is 6 or 8 && text.All(Uri.IsHexDigit))
         {
             text = "#" + text;
         }

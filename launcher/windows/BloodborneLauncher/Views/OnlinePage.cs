@@ -167,8 +167,8 @@ public sealed class OnlinePage : LauncherPage
         // again instead, and the old token is replaced.
         if (current is { Length: > 0 } && LauncherPage.S.HuntersDreamRefused.Length == 0)
         {
-            // The local token and name are cleared after this call returns. If it throws, they
-            // stay, and the page is not refreshed.
+            // The local token and name are cleared after this call returns. It swallows a network
+            // or site failure, so signing out here always goes ahead.
             await HuntersDream.LogoutAsync(current);
             LauncherPage.S.HuntersDreamToken = "";
             LauncherPage.S.Set("hd_name", "");

@@ -110,7 +110,7 @@ public sealed class PlayPage : LauncherPage
                 IconButton(SymbolRegular.Rename24, "Rename this profile", (_, _) => RenameProfile()),
                 IconButton(SymbolRegular.Person24, "Remove this profile from the list (its saves stay on disk)", (_, _) => RemoveProfile())), out _profileHint));
         // "" sends the saves back to the default root.
-        _resetUser = IconButton(SymbolRegular.ArrowUndo24, "Back to the default folder", (_, _) => { S.Set("user_dir", ""); Ws.SaveSoon(); Refresh(); });
+        _resetUser = IconButton(SymbolRegular.ArrowUndo24, "Back to the default folder", (_, _) => { if (GameBlocksProfiles()) return; S.Set("user_dir", ""); Ws.Trophies.SetUserDir(GameEnvironment.UserDir(S)); Ws.SaveSoon(); Refresh(); });
         Add(Card(SymbolRegular.FolderOpen24, "Saves folder", "",
             Row(SmallButton("Browse", SymbolRegular.Folder24, (_, _) => ChooseUser(), ControlAppearance.Secondary),
                 IconButton(SymbolRegular.Open24, "Open in Explorer", (_, _) => Paths.OpenFolder(GameEnvironment.SavesRoot(S))), _resetUser), out _userHint));
@@ -525,6 +525,7 @@ public sealed class PlayPage : LauncherPage
         var dir = PickFolder("Saves folder", GameEnvironment.SavesRoot(S));
         if (dir is null) return;
         S.Set("user_dir", dir);
+        Ws.Trophies.SetUserDir(GameEnvironment.UserDir(S));
         Ws.SaveSoon();
         Refresh();
     }
