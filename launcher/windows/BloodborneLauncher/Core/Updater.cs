@@ -390,15 +390,17 @@ public static partial class Updater
     private static async Task DownloadAsync(string url, string path, long expected, IProgress<double>? progress)
     {
         using var http = Client(TimeSpan.FromMinutes(30));
-        using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
+        // The client's timeout ends with the headers, so the body is read under the same limit.
+        using var limit = new CancellationTokenSource(http.Timeout);
+        using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, limit.Token);
         response.EnsureSuccessStatusCode();
         var total = response.Content.Headers.ContentLength ?? expected;
-        await using var input = await response.Content.ReadAsStreamAsync();
+        await using var input = await response.Content.ReadAsStreamAsync(limit.Token);
         await using var output = File.Create(path);
         var buffer = new byte[81920];
         long done = 0;
         int read;
-        while ((read = await input.ReadAsync(buffer)) > 0)
+        while ((read = await input.ReadAsync(buffer, limit.Token)) > 0)
         {
             await output.WriteAsync(buffer.AsMemory(0, read));
             done += read;
