@@ -59,7 +59,8 @@ public sealed class IniFile
             // key appears twice, the first line wins, as it does in bbport.
             if (!raw.Contains('=') || raw.TrimStart().StartsWith('#')) continue;
             int i = raw.IndexOf('=');
-            if (read.Add(raw[..i].Trim())) _values[raw[..i].Trim()] = raw[(i + 1)..].Trim();
+            string key = raw[..i].Trim();
+            if (read.Add(key)) _values[key] = raw[(i + 1)..].Trim();
         }
     }
 
