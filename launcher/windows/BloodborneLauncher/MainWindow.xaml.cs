@@ -10,7 +10,7 @@ namespace BloodborneLauncher;
 
 public partial class MainWindow
 {
-    public static MainWindow? Instance => (System.Windows.Application.Current?.MainWindow) as MainWindow;
+    public static MainWindow? Instance => System.Windows.Application.Current?.MainWindow as MainWindow;
 
     private const int MaxLogItems = 500;
 
@@ -373,13 +373,13 @@ public partial class MainWindow
         };
         if (right)
         {
-            BloodborneLauncher.MainWindow.Order(MacButtons, mac[1], mac[2], mac[0]);
-            BloodborneLauncher.MainWindow.Order(WinButtons, WinMinimize, WinMaximize, WinClose);
+            Order(MacButtons, mac[1], mac[2], mac[0]);
+            Order(WinButtons, WinMinimize, WinMaximize, WinClose);
         }
         else
         {
-            BloodborneLauncher.MainWindow.Order(MacButtons, mac[0], mac[1], mac[2]);
-            BloodborneLauncher.MainWindow.Order(WinButtons, WinClose, WinMaximize, WinMinimize);
+            Order(MacButtons, mac[0], mac[1], mac[2]);
+            Order(WinButtons, WinClose, WinMaximize, WinMinimize);
         }
 
         // The spacing between the buttons and the panels' places follow the side.
@@ -390,8 +390,8 @@ public partial class MainWindow
         WinButtons.HorizontalAlignment = right ? HorizontalAlignment.Right : HorizontalAlignment.Left;
 
         // The title tools keep clear of the window buttons when those sit on the right.
-        int titleLeft = right ? (windows ? 138 : 74) : 0;
-        TitleTools.Margin = new Thickness(0, 0, 10 + titleLeft, 0);
+        int rightButtonsWidth = right ? (windows ? 138 : 74) : 0;
+        TitleTools.Margin = new Thickness(0, 0, 10 + rightButtonsWidth, 0);
 
         int searchLeft = right ? 12 : (windows ? 148 : 78);
         SearchArea.Margin = new Thickness(searchLeft, 0, 0, 0);
@@ -502,12 +502,12 @@ public partial class MainWindow
     public void Show(string page)
     {
         var item = SettingRow.Classic
-            ? (System.Windows.Controls.RadioButton)(page switch
+            ? page switch
             {
                 "output" => ClassicOutput, "online" => ClassicOnline, "advanced" => ClassicSettings,
                 "mods" => ClassicMods, "engine" => ClassicEngine, "controls" => ClassicControls,
                 _ => ClassicPlay,
-            })
+            }
             : page switch
             {
                 // Grouped pages live under "More"; their keys open the right menu entry.
@@ -539,12 +539,12 @@ public partial class MainWindow
     private IEnumerable<SettingSearch.Place> SearchPlaces()
     {
         var items = new List<System.Windows.Controls.RadioButton>();
-        foreach (var i in SettingSearch.Descendants(SettingRow.Classic ? Sidebar : TabStrip)
+        foreach (var navItem in SettingSearch.Descendants(SettingRow.Classic ? Sidebar : TabStrip)
             .OfType<System.Windows.Controls.RadioButton>()
             .Where(i => i.Tag is Type))
         {
-            items.RemoveAll(o => Equals(o.Tag, i.Tag));  // a later instance wins
-            items.Add(i);
+            items.RemoveAll(o => Equals(o.Tag, navItem.Tag));  // a later instance wins
+            items.Add(navItem);
         }
         foreach (var item in items)
         {
@@ -887,10 +887,10 @@ public partial class MainWindow
         if (!HuntersDream.OnlinePaused && ini.Get("online_enabled", "") == "1"
             && ini.Get("online_connected", "1") == "1")
         {
-            var rc = Core.Patches.RegionChanging(GameEnvironment.PatchesDir(s));
-            if (rc is { Count: > 0 })
+            var regionPatches = Core.Patches.RegionChanging(GameEnvironment.PatchesDir(s));
+            if (regionPatches is { Count: > 0 })
             {
-                string names = string.Join(", ", rc.Select(p => "\"" + p.Name + "\""));
+                string names = string.Join(", ", regionPatches.Select(p => "\"" + p.Name + "\""));
                 int pick = Views.Prompt.Choose(
                     "Play online with " + names + "?",
                     names + " moves the game to a region that has no Bloodborne server, so "
@@ -929,11 +929,11 @@ public partial class MainWindow
                     int pw = int.Parse(odd.Groups[1].Value), ph = int.Parse(odd.Groups[2].Value);
                     if (pw != 1920 || ph != 1080)
                     {
-                        string ids = string.Join(", ", patches.Select(p => "\"" + p.Name + "\""));
-                        if (s.Str("resolution_patch_native") != ids)
+                        string names = string.Join(", ", patches.Select(p => "\"" + p.Name + "\""));
+                        if (s.Str("resolution_patch_native") != names)
                         {
                             int pick = Views.Prompt.Choose($"Use {pw} × {ph} as the output resolution?",
-                                ids + $" makes the game draw at {pw} × {ph} by itself, so the upscaler preset can't "
+                                names + $" makes the game draw at {pw} × {ph} by itself, so the upscaler preset can't "
                                 + "lower the render resolution (the upscaler runs as DLAA / native AA).\n\n"
                                 + $"Setting the output resolution to {pw} × {ph} instead gives the same picture and shape, "
                                 + "and the presets (Quality, Balanced, Performance) work. The patch is then left out while "
@@ -946,9 +946,9 @@ public partial class MainWindow
                                 ini.Save();
                                 (outW, outH) = (pw, ph);
                                 GameEnvironment.ResolutionPatchChoice = "skip";
-                                ws.Log($"Output resolution {pw} × {ph}; {ids} left out (presets work).", LogLevel.Step);
+                                ws.Log($"Output resolution {pw} × {ph}; {names} left out (presets work).", LogLevel.Step);
                             }
-                            else { s.Set("resolution_patch_native", ids); ws.SaveNow(); }
+                            else { s.Set("resolution_patch_native", names); ws.SaveNow(); }
                         }
                     }
                 }

@@ -78,12 +78,12 @@ public static class Choices
         {
             // The screen is read again on each call, so the result can change when the window
             // moves to another display or the display mode changes.
-            Hardware g = Hardware.Detect();
+            Hardware hw = Hardware.Detect();
             // A screen below the 640×360 floor of ValidCustomSize gives 1920×1080, matching the
             // fallback for an unparsable value.
-            if (g.ScreenWidth < 640 || g.ScreenHeight < 360) return (1920, 1080);
+            if (hw.ScreenWidth < 640 || hw.ScreenHeight < 360) return (1920, 1080);
             // Clearing the low bit rounds an odd size down: 1366×767 becomes 1366×766.
-            return (g.ScreenWidth & ~1, g.ScreenHeight & ~1);   // even dimensions
+            return (hw.ScreenWidth & ~1, hw.ScreenHeight & ~1);   // even dimensions
         }
         // "2560x1440" splits into ["2560", "1440"]. Anything else, such as "", "1920x1080x2" or
         // "axb", gives 1920×1080. The parsed numbers are not range-checked here.

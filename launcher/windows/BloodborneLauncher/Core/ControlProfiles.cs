@@ -216,7 +216,7 @@ public static class ControlProfiles
                 // four distinct names are kept, in file order.
                 string? spec = node is JsonValue v && v.TryGetValue(out string? str) ? str : "";
                 var kept = spec.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                    .Where(buttons.Contains).Select(n => n.ToLowerInvariant()).Distinct().Take(4).ToList();
+                    .Where(buttons.Contains).Select(n => n.ToLowerInvariant()).Distinct().Take(PadMap.MaxButtons).ToList();
                 // Input names are stored in lower case whatever case the file used.
                 pad[input.ToLowerInvariant()] = string.Join(", ", kept);
             }

@@ -169,7 +169,7 @@ public static class DiscordPresence
             _loop = null;
             // Sends a null activity to clear the card before disposing; failures are swallowed
             // because Discord may already be gone.
-            try { if (_pipe is not null) Send(_pipe, 1, Activity(null)); } catch { }
+            try { if (_pipe is not null) Send(_pipe, 1, SetActivity(null)); } catch { }
             _pipe?.Dispose();
             _pipe = null;
         }
@@ -197,7 +197,7 @@ public static class DiscordPresence
                 {
                     // Errors are ignored here because the old pipe is dropped either way; the
                     // reply is read so the clear is not left pending.
-                    try { Send(_pipe, 1, Activity(null)); Receive(_pipe); } catch { }
+                    try { Send(_pipe, 1, SetActivity(null)); Receive(_pipe); } catch { }
                     _pipe.Dispose();
                     _pipe = null;
                 }
@@ -212,7 +212,7 @@ public static class DiscordPresence
                 }
                 if (_pipe is not null && dirty)
                 {
-                    Send(_pipe, 1, Activity(want));
+                    Send(_pipe, 1, SetActivity(want));
                     Receive(_pipe);
                 }
                 if (_pipe is not null && want is null)
@@ -264,7 +264,7 @@ public static class DiscordPresence
         return null;
     }
 
-    private static JsonObject Activity(JsonObject? activity) => new()
+    private static JsonObject SetActivity(JsonObject? activity) => new()
     {
         ["cmd"] = "SET_ACTIVITY",
         ["args"] = new JsonObject { ["pid"] = Environment.ProcessId, ["activity"] = activity?.DeepClone() },

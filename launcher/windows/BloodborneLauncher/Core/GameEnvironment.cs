@@ -73,16 +73,16 @@ public static class GameEnvironment
             // each sibling followed by its own children.
             var dirs = Children(game).ToList();
             if (parent != null)
-                foreach (string round in Children(parent).Take(200))
+                foreach (string sibling in Children(parent).Take(200))
                 {
-                    dirs.Add(round);
+                    dirs.Add(sibling);
                     // At most 200 siblings with 50 children each, so a crowded parent costs
                     // roughly 10,000 folders, plus the unbounded addcont titles.
-                    dirs.AddRange(Children(round).Take(50));
+                    dirs.AddRange(Children(sibling).Take(50));
 
                     // Under an "addcont" folder the add-ons sit one level further down.
-                    if (string.Equals(Path.GetFileName(round), "addcont", StringComparison.OrdinalIgnoreCase))
-                        foreach (string title in Children(round))
+                    if (string.Equals(Path.GetFileName(sibling), "addcont", StringComparison.OrdinalIgnoreCase))
+                        foreach (string title in Children(sibling))
                             dirs.AddRange(Children(title));
                 }
 
@@ -171,7 +171,7 @@ public static class GameEnvironment
     {
         string v = s.Str("fps_mode");
         // Anything outside the listed values, including an empty setting, falls back to 60.
-        return v is "30" or "90" or "120" or "144" or "uncap" ? s.Str("fps_mode") : "60";
+        return v is "30" or "90" or "120" or "144" or "uncap" ? v : "60";
     }
 
     /// <summary>Region patch for online play; passed on only when set.</summary>

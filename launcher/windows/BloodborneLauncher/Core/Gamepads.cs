@@ -179,9 +179,9 @@ public static class Gamepads
     /// The optional 0002 allows vendor IDs written with a leading 0002, as Bluetooth device paths
     /// can carry; only the last four hex digits are kept.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex VidPid =
+    private static readonly Regex VidPid =
         new(@"vid[_&](?:0002)?([0-9a-f]{4}).*?pid[_&]([0-9a-f]{4})",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
+            RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
     /// The HID device interface class GUID that SetupAPI enumerates.

@@ -94,7 +94,7 @@ public static class InputMap
         if (key is >= Key.D0 and <= Key.D9) return ((char)('0' + (key - Key.D0))).ToString();
         if (key is >= Key.NumPad0 and <= Key.NumPad9) return "Keypad " + (char)('0' + (key - Key.NumPad0));
         // F1 maps to "F1" and F24 to "F24" by offset from F1.
-        if (key is >= Key.F1 and <= Key.F24) return "F" + ((int)(key - Key.F1) + 1);
+        if (key is >= Key.F1 and <= Key.F24) return "F" + (key - Key.F1 + 1);
         return key switch
         {
             Key.Space => "Space",

@@ -41,7 +41,7 @@ public static class PadMap
         ["touchpad (left)"] = "touchpad", ["touchpad (right)"] = "back", ["options"] = "start",
     };
 
-    private const int MaxButtons = 4;
+    internal const int MaxButtons = 4;
 
     /// <summary>The remappable inputs, in the order of InputMap.Controls.</summary>
     public static IEnumerable<string> Inputs =>

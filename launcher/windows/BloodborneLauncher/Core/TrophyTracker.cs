@@ -66,7 +66,7 @@ public sealed class TrophyTracker
 
     // The log is only read here: the game build with trophy hooks writes it. Reset is the one
     // change, and it moves the file rather than editing it.
-    private const string LogName = "trophies.log";
+    internal const string LogName = "trophies.log";
 
     private readonly Dictionary<int, long> _unlocked = new();
 

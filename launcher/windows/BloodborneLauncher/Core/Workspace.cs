@@ -85,7 +85,7 @@ public sealed class Workspace
             // The user folder follows the settings, which can change while the launcher is open;
             // the tracker is only re-pointed when the log path really differs, compared without
             // case as Windows paths are.
-            if (!string.Equals(Trophies.LogPath, Path.Combine(userDir, "trophies.log"),
+            if (!string.Equals(Trophies.LogPath, Path.Combine(userDir, TrophyTracker.LogName),
                 StringComparison.OrdinalIgnoreCase))
             {
                 Trophies.SetUserDir(userDir);

@@ -140,10 +140,10 @@ public sealed class Prompt : Window
             WindowStartupLocation = WindowStartupLocation.Manual;
             // The scrim fills the whole owner area around the centred card, with corners rounded
             // to 8.
-            var box = new Border { CornerRadius = new CornerRadius(8) };
-            box.Child = card;
-            box.SetResourceReference(Border.BackgroundProperty, "DialogScrimBrush");
-            Content = box;
+            var scrim = new Border { CornerRadius = new CornerRadius(8) };
+            scrim.Child = card;
+            scrim.SetResourceReference(Border.BackgroundProperty, "DialogScrimBrush");
+            Content = scrim;
             CoverOwner(owner);
         }
         else
