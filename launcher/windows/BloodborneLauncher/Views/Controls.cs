@@ -185,8 +185,8 @@ public sealed class AdvancedSection : StackPanel
     {
         // Counts only visible SettingRow children; other elements in Rows are ignored. The number
         // is shown whether the section is open or collapsed.
-        int overridden = Rows.Children.OfType<SettingRow>().Count(r => r.Visibility == Visibility.Visible);
+        int visibleRows = Rows.Children.OfType<SettingRow>().Count(r => r.Visibility == Visibility.Visible);
         // With no visible rows the bare title is shown, never "(0)".
-        _label.Text = overridden > 0 ? $"{_title} ({overridden})" : _title;
+        _label.Text = visibleRows > 0 ? $"{_title} ({visibleRows})" : _title;
     }
 }

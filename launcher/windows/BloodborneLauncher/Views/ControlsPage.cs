@@ -221,12 +221,9 @@ public sealed class ControlsPage : LauncherPage
         // picker.
         foreach (var button in PadMap.Buttons.Where(b => b.Sdl.Length > 0))
         {
-            // Copied into a fresh local per loop pass so each Click handler commits its own
-            // button.
-            var name = button.Sdl;
             var choice = new Button { Content = button.Label, Padding = new Thickness(8, 3, 8, 3),
                                       Margin = new Thickness(0, 0, 4, 4), FontSize = 12 };
-            choice.Click += (_, _) => CommitPad(name);
+            choice.Click += (_, _) => CommitPad(button.Sdl);
             _padChoices.Children.Add(choice);
         }
         // About one sample per 60 Hz frame, quick enough to catch a short tap on the pad.
@@ -411,7 +408,7 @@ public sealed class ControlsPage : LauncherPage
                 // row does not shift sideways when it appears and disappears.
                 // A human label, not the SDL name it stores as.
                 var reset = new Button { Icon = Icon(SymbolRegular.ArrowReset24), Appearance = ControlAppearance.Transparent,
-                                         ToolTip = "Back to the default (" + Show(control.Default) + ")", Padding = new Thickness(6),
+                                         ToolTip = "Back to the default (" + Describe(control.Default) + ")", Padding = new Thickness(6),
                                          VerticalAlignment = VerticalAlignment.Center,
                                          Visibility = Bindings.IsDefault(Ini, control)
                         && (PadMap.InputFor(control) is not { } resetInput
@@ -453,7 +450,7 @@ public sealed class ControlsPage : LauncherPage
         _conflicts.Message = string.Join("\n", notes);
     }
 
-    private static string Show(string? value)
+    private static string Describe(string? value)
     {
         var names = InputMap.Split(value);
         // An empty or unparseable default reads as "not bound" in the tooltip and the log.
@@ -470,10 +467,10 @@ public sealed class ControlsPage : LauncherPage
         bool HasText(string s) => s.Contains(filter, StringComparison.OrdinalIgnoreCase);
         // Matches the stored name or the name shown on screen, so both "LeftShift" style and
         // display text find a binding.
-        bool WithName(string n) => HasText(n) || HasText(InputMap.Display(n));
+        bool NameMatches(string n) => HasText(n) || HasText(InputMap.Display(n));
         if (HasText(control.Label) || HasText(control.Hint)) { return true; }
         if (control.Pad != null && HasText(control.Pad)) { return true; }
-        return Bindings.Get(Ini, control).Any(WithName);
+        return Bindings.Get(Ini, control).Any(NameMatches);
     }
 
     private static Grid TableRow(FrameworkElement name, FrameworkElement keys, FrameworkElement pad, FrameworkElement action, bool header = false)
@@ -532,8 +529,6 @@ public sealed class ControlsPage : LauncherPage
                                       Margin = new Thickness(6, 0, -3, 0), Padding = new Thickness(2),
                                       ToolTip = "Remove" };
             remove.SetResourceReference(FrameworkElement.StyleProperty, "BareButton");
-            // Copied so each chip's × removes the name it was built for.
-            var cap = name;                                 // capture for the lambda
             remove.Click += (_, e) =>
             {
                 // Handled so the click does not bubble to the cell's host button and open the
@@ -542,7 +537,7 @@ public sealed class ControlsPage : LauncherPage
                 // Reads the bindings again instead of using names, so the removal works on what is
                 // stored at click time.
                 Store(control, Bindings.Get(Ini, control)
-                    .Where(b => !b.Equals(cap, StringComparison.OrdinalIgnoreCase)).ToList());
+                    .Where(b => !b.Equals(name, StringComparison.OrdinalIgnoreCase)).ToList());
             };
 
             var chip = new Border { Child = Row(kind, label, remove) };
@@ -732,7 +727,7 @@ public sealed class ControlsPage : LauncherPage
         if (name == null) { Bindings.Set(Ini, control, []); }
         else { Bindings.Assign(Ini, control, name, true); }
         Changed();
-        Ws.Log(control.Label + ": " + Show(InputMap.Join(Bindings.Get(Ini, control))), LogLevel.Step);
+        Ws.Log(control.Label + ": " + Describe(InputMap.Join(Bindings.Get(Ini, control))), LogLevel.Step);
     }
 
     private void Page_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
@@ -772,8 +767,8 @@ public sealed class ControlsPage : LauncherPage
         {
             // A missing entry counts as the control's default on both sides, so a profile that
             // omits a default control still matches.
-            var left = InputMap.Split(a.TryGetValue(c.Name, out var la) ? la : c.Default);
-            var right = InputMap.Split(b.TryGetValue(c.Name, out var rb) ? rb : c.Default);
+            var left = InputMap.Split(a.TryGetValue(c.Name, out var aValue) ? aValue : c.Default);
+            var right = InputMap.Split(b.TryGetValue(c.Name, out var bValue) ? bValue : c.Default);
             // Order counts: the same inputs in a different order do not match.
             return left.Count == right.Count && left.Zip(right)
                 .All(p => p.First.Equals(p.Second, StringComparison.OrdinalIgnoreCase));
@@ -952,15 +947,15 @@ public sealed class ControlsPage : LauncherPage
         // profile read as the default.
         var changed = InputMap.Controls.Where(c => !SameBindings(new() { [c.Name] = profile.Bindings.GetValueOrDefault(c.Name, c.Default) },
                                                                   new() { [c.Name] = current[c.Name] }))
-                                       .Select(c => "  " + c.Label + ": " + Show(profile.Bindings.GetValueOrDefault(c.Name, c.Default))).ToList();
-        var who = new List<string>();
-        if (profile.Author.Length > 0) { who.Add("by " + profile.Author); }
-        if (profile.Description.Length > 0) { who.Add(profile.Description); }
-        who.Add(changed.Count == 0 ? "It is the same as your current bindings."
+                                       .Select(c => "  " + c.Label + ": " + Describe(profile.Bindings.GetValueOrDefault(c.Name, c.Default))).ToList();
+        var paragraphs = new List<string>();
+        if (profile.Author.Length > 0) { paragraphs.Add("by " + profile.Author); }
+        if (profile.Description.Length > 0) { paragraphs.Add(profile.Description); }
+        paragraphs.Add(changed.Count == 0 ? "It is the same as your current bindings."
             : $"Changes {changed.Count} of {InputMap.Controls.Length} actions:\n" + string.Join("\n", changed.Take(12))
               + (changed.Count > 12 ? "\n  …" : ""));
-        if (parsed.Notes.Count > 0) { who.Add("Notes:\n  " + string.Join("\n  ", parsed.Notes.Take(6))); }
-        if (!Prompt.Confirm("Import \"" + profile.Name + "\"?", string.Join("\n\n", who), "Save and use")) { return; }
+        if (parsed.Notes.Count > 0) { paragraphs.Add("Notes:\n  " + string.Join("\n  ", parsed.Notes.Take(6))); }
+        if (!Prompt.Confirm("Import \"" + profile.Name + "\"?", string.Join("\n\n", paragraphs), "Save and use")) { return; }
 
         var name = profile.Name;
         // A clashing name gets a number, starting at 2, until it is unique: "Mine" becomes "Mine

@@ -2,17 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using BloodborneLauncher.Core;
 using Wpf.Ui.Controls;
-using Border = System.Windows.Controls.Border;
-using Button = System.Windows.Controls.Button;
-using CheckBox = Wpf.Ui.Controls.CheckBox;
 using ComboBox = System.Windows.Controls.ComboBox;
-using Grid = System.Windows.Controls.Grid;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using Orientation = System.Windows.Controls.Orientation;
 using TextBlock = System.Windows.Controls.TextBlock;
-using TextBox = System.Windows.Controls.TextBox;
-using ToolTip = System.Windows.Controls.ToolTip;
-using UserControl = System.Windows.Controls.UserControl;
 
 namespace BloodborneLauncher.Views;
 
@@ -94,7 +85,7 @@ public sealed class EnginePage : LauncherPage
             {
                 // The unit is wrapped in single quotes so it is kept as literal text inside the
                 // number format; a wider value column is reserved when a unit is shown.
-                var suffix = item.Unit.Length > 0 ? item.Format + "' " + item.Unit + "'" : item.Format;
+                var format = item.Unit.Length > 0 ? item.Format + "' " + item.Unit + "'" : item.Format;
                 var slider = SliderRow(icon, item.Title, help, item.Min, item.Max, item.Step,
                     () => EngineSwitches.NumberOf(S, item),
                     v =>
@@ -102,7 +93,7 @@ public sealed class EnginePage : LauncherPage
                         EngineSwitches.Set(S, item, EngineSwitches.Format(item, v));
                         ShowChanged();
                     },
-                    suffix, null, item.Unit.Length > 0 ? 86 : 52);
+                    format, null, item.Unit.Length > 0 ? 86 : 52);
                 _resets.Add(() => slider.Value = EngineSwitches.DefaultNumber(item));
                 break;
             }

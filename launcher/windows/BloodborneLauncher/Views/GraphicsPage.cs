@@ -24,12 +24,12 @@ public sealed class GraphicsPage : LauncherPage
 
         Group("Upscaler");
         // Migrate off fsr411 if its files aren't there
-        bool fsr411 = Fsr4VkFound() || Directory.Exists(Fsr411Dir());
+        bool fsr411Available = Fsr4VkFound() || Directory.Exists(Fsr411Dir());
         // A saved fsr411 choice is rewritten to fsr4 when neither fsr4vk nor the fsr4_411 folder
         // exists, since the combo below then leaves that entry out and could not show it.
-        if (!fsr411 && Ini.Get("upscaler", "") == "fsr411") Ini.Set("upscaler", "fsr4");
+        if (!fsr411Available && Ini.Get("upscaler", "") == "fsr411") Ini.Set("upscaler", "fsr4");
         IniCombo(SymbolRegular.DesktopPulse24, "Upscaler", null,
-            fsr411 ? Choices.Upscalers
+            fsr411Available ? Choices.Upscalers
                    : Choices.Upscalers.Where(c => c.Value != "fsr411").ToArray(), "upscaler",
             onChange: UpdateUpscaler);
         // IniCombo appends its row last to Body; the row's Tag holds its hint text block, which
@@ -63,11 +63,9 @@ public sealed class GraphicsPage : LauncherPage
         };
         foreach (var (icon, key, title) in counterRows)
         {
-            // Copies taken per pass so each lambda keeps its own key and title.
-            string key2 = key, title2 = title;
-            ToggleRow(icon, title2, "Shown in the FPS counter",
-                () => Ini.Get(key2, key2 is "show_fps_cpu" or "show_fps_gpu" ? "0" : "1") == "1",
-                v => Ini.Set(key2, v ? "1" : "0"), fps);
+            ToggleRow(icon, title, "Shown in the FPS counter",
+                () => Ini.Get(key, key is "show_fps_cpu" or "show_fps_gpu" ? "0" : "1") == "1",
+                v => Ini.Set(key, v ? "1" : "0"), fps);
             // The margin applies to the row just added to fps, so it must follow ToggleRow.
             ((FrameworkElement)fps.Children[^1]).Margin = new Thickness(24, 0, 0, 0);     // suboptions are visibly nested
         }

@@ -234,7 +234,7 @@ public abstract class LauncherPage : Page
         if (!row.IsVisible) return false;                              // under a page's own Advanced disclosure — unreachable from outside
         // Land on the row's first control that can take keyboard focus.
         var focused = SettingSearch.Descendants(row).OfType<Control>()
-            .FirstOrDefault(c => c != null && c.Focusable && c.IsTabStop && c.IsEnabled && c.IsVisible)?.Focus() == true;
+            .FirstOrDefault(c => c.Focusable && c.IsTabStop && c.IsEnabled && c.IsVisible)?.Focus() == true;
         try
         {
             // Row top in scroll content coordinates: its position inside the viewport plus the
@@ -293,8 +293,8 @@ public abstract class LauncherPage : Page
         if (!SettingRow.Classic && choices.Count is >= 2 and <= 6 && labelWidth <= 72)
         {
             var segmented = new Segmented(choices, enabled);
-            var dotted = Add(Card(icon, title, hint, segmented, out note, wide: true), into);   // the control sits under the text, with the note below it
-            dotted.Choices = choiceValues;
+            var segmentedRow = Add(Card(icon, title, hint, segmented, out note, wide: true), into);   // the control sits under the text, with the note below it
+            segmentedRow.Choices = choiceValues;
             // The selection is made before Changed is subscribed, so loading a value neither
             // writes it back nor schedules a save.
             segmented.Select(Choices.IndexOf(choices, get()), false);   // no save on first load; the handler below persists from here on
@@ -307,7 +307,7 @@ public abstract class LauncherPage : Page
                 onChange?.Invoke();
             };
             // The note block is kept on the row's Tag for later lookup.
-            dotted.Tag = note;
+            segmentedRow.Tag = note;
             return segmented;
         }
         void Apply(int index)

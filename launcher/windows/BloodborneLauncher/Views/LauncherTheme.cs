@@ -78,7 +78,7 @@ public static class LauncherTheme
 
         // Remembered before the first recolouring, so that "Default" can
         // put the app's own accent back.
-        _originalAccent ??= res["SystemAccentColor"] is Color c ? (Color?)c : null;
+        _originalAccent ??= res["SystemAccentColor"] is Color c ? c : null;
 
         // With no accent there is no overlay, so every brush goes back to the app's own.
         if (Accent(s) is not Color accent)

@@ -18,8 +18,7 @@ public sealed class OnlinePage : LauncherPage
     private readonly Wpf.Ui.Controls.ToggleSwitch _online;
     private readonly Wpf.Ui.Controls.Button _test;
 
-    /// <summary>The Hunter's Dream link button, and the sign-in attempt in flight while
-    /// it waits for the website to approve the PC (null otherwise).</summary>
+    /// <summary>The Hunter's Dream link button.</summary>
     private readonly Wpf.Ui.Controls.Button _hdButton;
     private readonly TextBlock _hdHint;
     /// <summary>
@@ -41,8 +40,8 @@ public sealed class OnlinePage : LauncherPage
             if (Ini.Get(key, "").Length > 0) Ini.Set(key, "");
 
         // The pool follows the account: signed in → huntersdream, otherwise none.
-        Ini.Set("online_pool", LauncherPage.S.HuntersDreamToken.Length > 0
-                               && LauncherPage.S.Str("hd_name").Length > 0
+        Ini.Set("online_pool", S.HuntersDreamToken.Length > 0
+                               && S.Str("hd_name").Length > 0
             ? "huntersdream" : "");
 
         // This is only a notice. The settings below stay editable and are still written to the
@@ -64,9 +63,9 @@ public sealed class OnlinePage : LauncherPage
 
         // The Hunter's Dream: the website, and the account this PC signs in with.
         Add(Card(W.World24, "The Hunter's Dream", "Players online, the map and your hunter's profile",
-            LauncherPage.SmallButton("Open website", W.Open24, (_, _) => Process.Start(new ProcessStartInfo("https://thehuntersdream.com") { UseShellExecute = true })), out _));
+            SmallButton("Open website", W.Open24, (_, _) => Process.Start(new ProcessStartInfo("https://thehuntersdream.com") { UseShellExecute = true })), out _));
         Group("The Hunter's Dream account");
-        _hdButton = LauncherPage.SmallButton("Connect", W.Person24, async (_, _) => await LinkAsync());
+        _hdButton = SmallButton("Connect", W.Person24, async (_, _) => await LinkAsync());
         Add(Card(W.Person24, "Hunter's Dream account", null, _hdButton, out _hdHint));
         ShowLink();
 
@@ -79,7 +78,7 @@ public sealed class OnlinePage : LauncherPage
             Choices.SignTimeout, () => Ini.Get("online_sign_timeout", "30"),
             v => Ini.Set("online_sign_timeout", v), width: 240);
 
-        _test = LauncherPage.SmallButton("Test", W.PlugConnected24, async (_, _) => await TestAsync());
+        _test = SmallButton("Test", W.PlugConnected24, async (_, _) => await TestAsync());
         Add(Card(W.PlugConnected24, "Test the connection",
             "Checks The Hunter's Dream: game server, co-op sessions and the relay summons use", _test, out _));
 
@@ -90,11 +89,11 @@ public sealed class OnlinePage : LauncherPage
     /// refused), and the button's label.</summary>
     private void ShowLink()
     {
-        var name = LauncherPage.S.Str("hd_name");
-        bool signedIn = name.Length > 0 && LauncherPage.S.HuntersDreamToken.Length > 0;
+        var name = S.Str("hd_name");
+        bool signedIn = name.Length > 0 && S.HuntersDreamToken.Length > 0;
         // A refusal only counts while signed in. With no token or name, the page shows "Not
         // connected" even if an old refusal is stored.
-        string refused = signedIn ? LauncherPage.S.HuntersDreamRefused : "";
+        string refused = signedIn ? S.HuntersDreamRefused : "";
         SetHint(_hdHint, !signedIn
             ? "Not connected. Connect with Discord, or create an account here without it"
             : refused.Length > 0
@@ -129,15 +128,15 @@ public sealed class OnlinePage : LauncherPage
             var (name, token, code) = recover
                 ? await HuntersDream.RecoverAsync(answers[0].Trim(), answers[1].Trim(), CancellationToken.None)
                 : await HuntersDream.CreateAccountAsync(answers[0].Trim(), CancellationToken.None);
-            LauncherPage.S.HuntersDreamToken = token;
-            LauncherPage.S.Set("hd_name", name);
+            S.HuntersDreamToken = token;
+            S.Set("hd_name", name);
             // The pool follows the account, the same rule the constructor applies, so online play
             // uses this server right away.
             Ini.Set("online_pool", "huntersdream");
             // Saved at once so the token survives the launcher closing before the next routine
             // save.
-            LauncherPage.Ws.SaveNow();
-            LauncherPage.Ws.Log("The Hunter's Dream: signed in as " + name, LogLevel.Good);
+            Ws.SaveNow();
+            Ws.Log("The Hunter's Dream: signed in as " + name, LogLevel.Good);
             // An empty code means the site gave none, so nothing is copied and no dialog is shown.
             if (code.Length > 0)
             {
@@ -162,19 +161,19 @@ public sealed class OnlinePage : LauncherPage
         // Cancelling leads WaitLinkAsync to end with OperationCanceledException, and the outer
         // attempt's finally resets the button.
         if (_linking is { } inFlight) { inFlight.Cancel(); return; }    // cancel the wait
-        string current = LauncherPage.S.HuntersDreamToken;
+        string current = S.HuntersDreamToken;
         // A token the site refused is not signed out. The user goes through the sign-in choices
         // again instead, and the old token is replaced.
-        if (current is { Length: > 0 } && LauncherPage.S.HuntersDreamRefused.Length == 0)
+        if (current is { Length: > 0 } && S.HuntersDreamRefused.Length == 0)
         {
             // The local token and name are cleared after this call returns. It swallows a network
             // or site failure, so signing out here always goes ahead.
             await HuntersDream.LogoutAsync(current);
-            LauncherPage.S.HuntersDreamToken = "";
-            LauncherPage.S.Set("hd_name", "");
+            S.HuntersDreamToken = "";
+            S.Set("hd_name", "");
             Ini.Set("online_pool", "");
-            LauncherPage.Ws.SaveNow();
-            LauncherPage.Ws.Log("The Hunter's Dream: disconnected", LogLevel.Info);
+            Ws.SaveNow();
+            Ws.Log("The Hunter's Dream: disconnected", LogLevel.Info);
             ShowLink();
             return;
         }
@@ -205,11 +204,11 @@ public sealed class OnlinePage : LauncherPage
             SetHint(_hdHint, "Enter the code " + sign.UserCode + " on the page that opened (it is on the clipboard), then approve");
             _hdHint.SetResourceReference(TextBlock.ForegroundProperty, "TextFillColorTertiaryBrush");
             var (name, token) = await HuntersDream.WaitLinkAsync(sign, wait.Token);
-            LauncherPage.S.HuntersDreamToken = token;
-            LauncherPage.S.Set("hd_name", name);
+            S.HuntersDreamToken = token;
+            S.Set("hd_name", name);
             Ini.Set("online_pool", "huntersdream");
-            LauncherPage.Ws.SaveNow();
-            LauncherPage.Ws.Log("The Hunter's Dream: connected as " + name, LogLevel.Good);
+            Ws.SaveNow();
+            Ws.Log("The Hunter's Dream: connected as " + name, LogLevel.Good);
         }
         catch (OperationCanceledException) { }
         catch (Exception exception) { Prompt.Tell("Connecting failed", exception.Message); }
@@ -259,7 +258,7 @@ public sealed class OnlinePage : LauncherPage
                 // Indented under the Test card so the results read as its children.
                 row.Margin = new Thickness(24, 0, 0, 4);
                 _results.Children.Add(row);
-                LauncherPage.Ws.Log($"{result.Name} {result.Address}: {(result.Ok ? "reachable" : "not reachable " + result.Detail)}",
+                Ws.Log($"{result.Name} {result.Address}: {(result.Ok ? "reachable" : "not reachable " + result.Detail)}",
                     result.Ok ? LogLevel.Good : LogLevel.Warn);
             }
         }

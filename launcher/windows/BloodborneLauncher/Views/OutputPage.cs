@@ -30,9 +30,9 @@ public sealed class OutputPage : LauncherPage
         bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         _follow = new Wpf.Ui.Controls.ToggleSwitch { IsChecked = true, Content = "Follow new output", VerticalAlignment = VerticalAlignment.Center };
         bar.Children.Add(_follow);
-        var buttons = LauncherPage.Row(LauncherPage.SmallButton("Copy", W.Copy24, (_, _) => Copy()),
-                                 LauncherPage.SmallButton("Export…", W.Save24, (_, _) => Export()),
-                                 LauncherPage.SmallButton("Clear", W.Delete24, (_, _) => Ws.ClearOutput()));
+        var buttons = Row(SmallButton("Copy", W.Copy24, (_, _) => Copy()),
+                          SmallButton("Export…", W.Save24, (_, _) => Export()),
+                          SmallButton("Clear", W.Delete24, (_, _) => Ws.ClearOutput()));
         Grid.SetColumn(buttons, 1);
         bar.Children.Add(buttons);
         Body.Children.Add(bar);

@@ -19,7 +19,7 @@ public sealed class PlayPage : LauncherPage
     private readonly System.Windows.Controls.TextBlock _backupHint;
     private readonly Wpf.Ui.Controls.Button _restoreButton;
     private readonly TextBlock _gameHint, _dlcHint, _userHint;
-    private readonly TextBlock _statGame, _statUpscaler, _statResolution, _statFps, _statVia;
+    private readonly TextBlock _statGame, _statUpscaler, _statResolution, _statFps, _statTrophies;
     private readonly SymbolIcon _gameIcon;
     private readonly Wpf.Ui.Controls.Button _play, _resetUser, _resetDlc;
     private readonly TextBlock _playStatus;
@@ -44,7 +44,7 @@ public sealed class PlayPage : LauncherPage
         stats.Children.Add(Stat("Upscaler", out _statUpscaler));
         stats.Children.Add(Stat("Output", out _statResolution));
         stats.Children.Add(Stat("Frame rate", out _statFps));
-        stats.Children.Add(Stat("Trophies", out _statVia));
+        stats.Children.Add(Stat("Trophies", out _statTrophies));
         summary.Children.Add(stats);
         var bar = new Grid { Margin = new Thickness(0, 16, 0, 0) };
         bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -217,7 +217,7 @@ public sealed class PlayPage : LauncherPage
         _statResolution.Text = $"{w} × {h}";
         _statFps.Text = Label(Choices.FpsModes, GameEnvironment.Fps(S));
         // Completion is a fraction: 0.42 shows as 42%.
-        _statVia.Text = $"{Ws.Trophies.Count} / {TrophyTracker.All.Length} · {Ws.Trophies.Completion * 100:0}%";
+        _statTrophies.Text = $"{Ws.Trophies.Count} / {TrophyTracker.All.Length} · {Ws.Trophies.Completion * 100:0}%";
     }
 
     /// <summary>
@@ -357,7 +357,7 @@ public sealed class PlayPage : LauncherPage
     private void ImportSaves()
     {
         if (Ws.Game.Running) { Prompt.Tell("Import saves", "Close the game first: it has the saves open."); return; }
-        string? zip = null;
+        string? fromDir = null;
         // Only the first known source is offered. "Choose others…" (1) falls through to the manual
         // pick below.
         var auto = SaveImport.Known(S).FirstOrDefault();
@@ -365,10 +365,10 @@ public sealed class PlayPage : LauncherPage
         {
             var choice = Prompt.Choose("Import saves", $"Bloodborne saves found ({auto.From}), last saved {auto.Saved:d MMM yyyy, HH:mm}:\n{auto.Dir}", "Cancel", "Choose others…", "Import these");
             if (choice <= 0) return;
-            // Choice 2 is "Import these". Despite its name, zip holds a folder path here.
-            if (choice == 2) zip = auto.Dir;
+            // Choice 2 is "Import these".
+            if (choice == 2) fromDir = auto.Dir;
         }
-        if (zip is null)
+        if (fromDir is null)
         {
             var source = Prompt.Choose("Import saves", "Choose the folder with your saves (another port's whole folder is fine), or a save file: a .zip of the save, or one of its files (userdata0000).", "Cancel", "A folder…", "A file or .zip…");
             if (source <= 0) return;
@@ -394,17 +394,17 @@ public sealed class PlayPage : LauncherPage
                     : "No Bloodborne saves in that folder or the folders under it (a SPRJ0005 folder with userdata files).");
                 return;
             }
-            zip = found.Dir;
+            fromDir = found.Dir;
         }
         var target = SaveImport.Target(S);
         // Full paths are compared without case, because Windows paths ignore case. This stops the
         // profile's saves from being imported over themselves, for example "C:\Saves" against
         // "c:\saves\".
-        if (string.Equals(System.IO.Path.GetFullPath(zip), System.IO.Path.GetFullPath(target), System.StringComparison.OrdinalIgnoreCase)) { Prompt.Tell("Import saves", "Those are already this profile's saves."); return; }
+        if (string.Equals(System.IO.Path.GetFullPath(fromDir), System.IO.Path.GetFullPath(target), System.StringComparison.OrdinalIgnoreCase)) { Prompt.Tell("Import saves", "Those are already this profile's saves."); return; }
         // The backup note appears only when there is something to back up.
         var note = SaveImport.HasSaves(target) ? "\n\nThis profile's current saves are backed up first: Save backups › Restore… brings them back." : "";
-        if (!Prompt.Confirm("Import saves", $"Copy the saves from\n{zip}\ninto {PlayerProfiles.Current(S)}'s saves?" + note, "Import")) return;
-        try { SaveImport.Import(S, zip); Ws.Log("Saves imported from " + zip + ".", LogLevel.Good); Prompt.Tell("Saves imported", "Start the game and choose Continue or Load Game."); }
+        if (!Prompt.Confirm("Import saves", $"Copy the saves from\n{fromDir}\ninto {PlayerProfiles.Current(S)}'s saves?" + note, "Import")) return;
+        try { SaveImport.Import(S, fromDir); Ws.Log("Saves imported from " + fromDir + ".", LogLevel.Good); Prompt.Tell("Saves imported", "Start the game and choose Continue or Load Game."); }
         catch (System.Exception ex) { Ws.Log("Could not import the saves: " + ex.Message, LogLevel.Bad); Prompt.Tell("Import saves", "Could not import: " + ex.Message); }
         // This runs after both success and failure, so the hints match whatever is on disk now.
         Refresh();

@@ -127,7 +127,7 @@ public sealed class SettingRow : Border
         // A fresh brush per flash lets this reference check tell whether a newer flash has
         // replaced it.
         fade.Completed += (_, _) =>                       // only if nothing flashed on top since
-            { if (Background == (Brush)glow) PlainBackground(); };
+            { if (Background == glow) PlainBackground(); };
         glow.BeginAnimation(Brush.OpacityProperty, fade);
     }
 

@@ -85,7 +85,6 @@ public sealed class SettingsPage : LauncherPage
         };
         var swatches = Row([_swatch, _colour]);
         // The preset dots go into the same row as the swatch and text box.
-        StackPanel presets = swatches;
         string[] colours = { "#C41E3A", "#E0643A", "#D99A2B", "#3FA86B", "#2BB3B3", "#4C9DFF", "#8FB8E8", "#8E63D6", "#D65DA8", "#B8B8BE" };
         foreach (var preset in colours)
         {
@@ -94,7 +93,7 @@ public sealed class SettingsPage : LauncherPage
             var dot = new Border { Width = 16, Height = 16, CornerRadius = new CornerRadius(8), Margin = new Thickness(6, 0, 0, 0), Background = new SolidColorBrush(LauncherTheme.ParseColour(preset)!.Value), Cursor = Cursors.Hand, ToolTip = preset, VerticalAlignment = VerticalAlignment.Center };
             // Setting the text runs the TextChanged handler, which stores and applies the colour.
             dot.MouseLeftButtonUp += (_, _) => _colour.Text = preset;
-            presets.Children.Add(dot);
+            swatches.Children.Add(dot);
         }
         Add(Card(SymbolRegular.ColorLine24, "Theme colour", "Pick a dot or type a colour as #RRGGBB", swatches, out _), _themeColour);
         Body.Children.Add(_themeColour);
@@ -413,7 +412,7 @@ public sealed class SettingsPage : LauncherPage
             Prompt.Tell("Shader cache", "Close the game first: it is using the cache.");
             return;
         }
-        var cache = Path.Combine(Paths.PortDir, "user", "cache");
+        var cache = ShaderCacheShare.CacheDir;
         // Counted, not fatal: a file the game leaves open is just skipped, and
         // the others are still cleared.
         var left = await Task.Run(() =>
@@ -545,27 +544,27 @@ public sealed class SettingsPage : LauncherPage
     {
         // Refused while the game runs, since the game writes these settings too.
         if (Ws.Game.Running) { Prompt.Tell("Close the game first", "The game changes these settings too while it runs."); return; }
-        SharedSettings.Snapshot sharedWith;
-        try { sharedWith = SharedSettings.Parse(text); }
+        SharedSettings.Snapshot shared;
+        try { shared = SharedSettings.Parse(text); }
         catch (FormatException e) { Prompt.Tell("Could not import", e.Message); return; }
         // These three parts are all an import can change; anything else in a shared snapshot is
         // left alone.
         HashSet<SharedSettings.Part> parts = new() { SharedSettings.Part.Settings, SharedSettings.Part.Controls, SharedSettings.Part.Cheats };
-        var changes = SharedSettings.Changes(sharedWith, Ini, S, parts);
+        var changes = SharedSettings.Changes(shared, Ini, S, parts);
         if (changes.Count == 0) { Prompt.Tell("Nothing to change", "These settings are the same as yours."); return; }
         var settings = changes.Count(c => c.Part == SharedSettings.Part.Settings);
         var controls = changes.Count(c => c.Part == SharedSettings.Part.Controls);
         var cheats = changes.Count(c => c.Part == SharedSettings.Part.Cheats);
         // Parts with no changes become null and are filtered out. Example: 5 settings and 2 cheats
         // give "5 graphics and engine, 2 cheats".
-        var withYours = string.Join(", ", new[]
+        var byPart = string.Join(", ", new[]
         {
             settings > 0 ? $"{settings} graphics and engine" : null!,
             controls > 0 ? $"{controls} controls" : null!,
             cheats > 0 ? $"{cheats} cheats" : null!,
         }.Where(p => p is not null));
         // At most 12 changes are listed; with 20 changes the list ends "…and 8 more".
-        var summary = $"From {sharedWith.From}: {changes.Count} changes ({withYours}).\n\n" +
+        var summary = $"From {shared.From}: {changes.Count} changes ({byPart}).\n\n" +
                       string.Join("\n", changes.Take(12).Select(SharedSettings.Describe)) + (changes.Count > 12 ? $"\n…and {changes.Count - 12} more" : "") +
                       "\n\nYour current settings are saved first. The launcher restarts to show the new ones.";
         HashSet<SharedSettings.Part> take;
@@ -591,8 +590,8 @@ public sealed class SettingsPage : LauncherPage
             // one file.
             var previous = Path.Combine(Paths.ConfigDir, "settings-before-import.json");
             File.WriteAllText(previous, SharedSettings.ToJson(SharedSettings.Take(Ini, S), true));
-            SharedSettings.Apply(sharedWith, Ini, S, take);
-            Ws.Log($"Imported settings from {sharedWith.From}. Your previous ones: {previous} (Import settings › Open file).", LogLevel.Good);
+            SharedSettings.Apply(shared, Ini, S, take);
+            Ws.Log($"Imported settings from {shared.From}. Your previous ones: {previous} (Import settings › Open file).", LogLevel.Good);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { Prompt.Tell("Could not import", e.Message); return; }
         // Only reached after a successful apply; a failed write or apply returns before
@@ -634,12 +633,12 @@ public sealed class SettingsPage : LauncherPage
         var stamp = Build.SourceStamp.Read(Build.SourceStamp.AppDirOf(source));
         // The launcher counts as up to date when the hash computed from the sources equals the one
         // stored in the stamp.
-        var changed = Build.SourceStamp.Compute(source, "BloodborneLauncher") == stamp.Launcher
+        var sourceState = Build.SourceStamp.Compute(source, "BloodborneLauncher") == stamp.Launcher
             ? "Up to date with the sources"
             : "The sources changed since this build: rebuild to pick the changes up";
         // A default built time means the stamp has none, so no date is shown.
         var built = stamp.Built == default ? "" : $" · built {stamp.Built.ToLocalTime():yyyy-MM-dd HH:mm}";
-        return $"Version {version?.ToString(3)}{built}. {changed}.";
+        return $"Version {version?.ToString(3)}{built}. {sourceState}.";
     }
 
     private void Rebuild(bool force = false)

@@ -110,7 +110,7 @@ public sealed class TrophyToast : Window
     Focusable = false;
     IsHitTestVisible = false;
 
-    var grade = GradeColor(trophy.Grade);
+    var gradeColor = GradeColor(trophy.Grade);
     var family = new FontFamily("Segoe UI");
 
     // The trophy key on the left of the panel.
@@ -124,7 +124,7 @@ public sealed class TrophyToast : Window
     };
 
     var medal = new SymbolIcon
-    { Symbol = SymbolRegular.Trophy24, Filled = true, FontSize = 15, Foreground = new SolidColorBrush(grade), Margin = new Thickness(0, 1, 7, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
+    { Symbol = SymbolRegular.Trophy24, Filled = true, FontSize = 15, Foreground = new SolidColorBrush(gradeColor), Margin = new Thickness(0, 1, 7, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center };
     var name = new System.Windows.Controls.TextBlock { Text = trophy.Name, FontFamily = family, FontSize = 17, Foreground = new SolidColorBrush(Color.FromRgb(0xF4, 0xF4, 0xF4)), TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 330, VerticalAlignment = System.Windows.VerticalAlignment.Center };
     var title = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
     title.Children.Add(medal);
@@ -140,7 +140,7 @@ public sealed class TrophyToast : Window
     row.Children.Add(key);
     row.Children.Add(body);
 
-    var panel = new LinearGradientBrush
+    var panelBrush = new LinearGradientBrush
     {
       StartPoint = new System.Windows.Point(0, 0),
       EndPoint = new System.Windows.Point(0, 1),
@@ -154,7 +154,7 @@ public sealed class TrophyToast : Window
     var chrome = new System.Windows.Controls.Border
     {
       Margin = new Thickness(18), Padding = new Thickness(9, 9, 26, 9), CornerRadius = new CornerRadius(3),
-      Background = panel, BorderBrush = new SolidColorBrush(Color.FromArgb(0x66, 0xC8, 0xCC, 0xD2)), BorderThickness = new Thickness(1),
+      Background = panelBrush, BorderBrush = new SolidColorBrush(Color.FromArgb(0x66, 0xC8, 0xCC, 0xD2)), BorderThickness = new Thickness(1),
       Effect = new DropShadowEffect { BlurRadius = 14, ShadowDepth = 2, Opacity = 0.6 },
       Child = row, MinWidth = 380,
       RenderTransform = Slide
@@ -219,10 +219,10 @@ public sealed class TrophyToast : Window
     var dy = source?.CompositionTarget?.TransformFromDevice.M22 ?? 1;
     // This uses the full monitor bounds, not the work area, so a bottom corner can sit over the
     // taskbar.
-    var work = info.Monitor;
+    var bounds = info.Monitor;
     return new Rect(
-      work.Left * dx, work.Top * dy,
-      (work.Right - work.Left) * dx, (work.Bottom - work.Top) * dy);
+      bounds.Left * dx, bounds.Top * dy,
+      (bounds.Right - bounds.Left) * dx, (bounds.Bottom - bounds.Top) * dy);
   }
 
   void Place()
