@@ -217,7 +217,7 @@ public sealed class GameRunner
         try
         {
             bool asked = false;
-            foreach (var x in probes) try { asked |= x.CloseMainWindow(); } catch { }
+            foreach (var probe in probes) try { asked |= probe.CloseMainWindow(); } catch { }
 
             try { asked |= p.CloseMainWindow(); } catch { }
             // A process that accepted the close request gets 6 seconds to exit; otherwise 1.5
@@ -227,7 +227,7 @@ public sealed class GameRunner
             // The exit handler disposes the game's process, which can happen at any moment here.
             var all = new List<Task>();
             try { all.Add(p.WaitForExitAsync()); } catch { }
-            foreach (var x in probes) try { all.Add(x.WaitForExitAsync()); } catch { }
+            foreach (var probe in probes) try { all.Add(probe.WaitForExitAsync()); } catch { }
 
             await Task.WhenAny(Task.WhenAll(all), Task.Delay(wait)).ConfigureAwait(false);
 
@@ -235,8 +235,8 @@ public sealed class GameRunner
             // on the caller's thread.
             await Task.Run(() =>
             {
-                foreach (var x in probes)
-                    try { if (!x.HasExited) x.Kill(true); } catch { }
+                foreach (var probe in probes)
+                    try { if (!probe.HasExited) probe.Kill(true); } catch { }
                 // Kill(true) ends the whole tree, which also reaches the engine started under the
                 // start script.
                 try { if (!p.HasExited) p.Kill(true); } catch { }
@@ -245,7 +245,7 @@ public sealed class GameRunner
         finally
         {
             // Disposed whether or not waiting or killing threw.
-            foreach (var x in probes) x.Dispose();
+            foreach (var probe in probes) probe.Dispose();
         }
     }
 }

@@ -120,7 +120,7 @@ public sealed class Hardware
     private static (string Name, long VramMiB) Gpu()
     {
         if (!OperatingSystem.IsWindows()) return ("", 0);
-        (string, long) best = ("", 0);
+        (string Name, long VramMiB) best = ("", 0);
         try
         {
             if (CreateDXGIFactory1(typeof(IDXGIFactory1).GUID, out var factory) < 0) return best;
@@ -133,7 +133,7 @@ public sealed class Hardware
                     {
                         // The software rasteriser (flag 2) has no video memory of its own to speak of.
                         if (adapter.GetDesc1(out var desc) >= 0 && (desc.Flags & 2) == 0
-                            && (long)(desc.DedicatedVideoMemory >> 20) > best.Item2)
+                            && (long)(desc.DedicatedVideoMemory >> 20) > best.VramMiB)
                             best = (desc.Description.Trim(), (long)(desc.DedicatedVideoMemory >> 20));
                     }
                     finally { Marshal.ReleaseComObject(adapter); }

@@ -40,10 +40,10 @@ public static partial class LanternRename
             var self = Environment.ProcessPath;
             if (self is null) return false;
             var folder = Path.GetDirectoryName(self)!;
-            var renamed = Path.Combine(folder, "Lantern Engine.exe");
-            var old = Path.Combine(folder, "Bloodborne Launcher.exe");
+            var renamed = Path.Combine(folder, ExeName);
+            var old = Path.Combine(folder, OldExeName);
 
-            if (Path.GetFileName(self).Equals("Bloodborne Launcher.exe", StringComparison.OrdinalIgnoreCase))
+            if (Path.GetFileName(self).Equals(OldExeName, StringComparison.OrdinalIgnoreCase))
             {
                 // Copy this build under the new name. Skip it only when a full, equally new copy is
                 // already there. The old file is kept, because this process is still running from it.
@@ -64,11 +64,11 @@ public static partial class LanternRename
             if (!File.Exists(old)) return false;
 
             // More than a megabyte means the old file is a full launcher rather than a forwarder.
-            bool migration = new FileInfo(old).Length > ForwarderMaxBytes;
+            bool oldIsFullLauncher = new FileInfo(old).Length > ForwarderMaxBytes;
 
             // The shortcuts point at the file that is about to be deleted, so they are repointed first.
             var links = Shortcuts.Pointing(old);
-            var steps = new List<(string, Action)>();
+            var steps = new List<(string Label, Action Run)>();
 
             // A shortcut that could not be saved keeps the old file, so it still starts the launcher
             // and is tried again on the next start.
@@ -83,8 +83,8 @@ public static partial class LanternRename
 
             // The window appears only when there is something to see. Otherwise the old file is
             // removed quietly in the background.
-            if (migration || links.Count > 0) Show(steps);
-            else Task.Run(() => { try { steps[^1].Item2(); } catch { } });
+            if (oldIsFullLauncher || links.Count > 0) Show(steps);
+            else Task.Run(() => { try { steps[^1].Run(); } catch { } });
         }
         catch { }
         // Every path other than starting the renamed copy ends here, including any exception, so a
@@ -96,7 +96,7 @@ public static partial class LanternRename
     /// Runs each step on a background thread. A small progress window shows which step is running
     /// and how far along they are, then closes itself.
     /// </summary>
-    static void Show(List<(string, Action)> steps)
+    static void Show(List<(string Label, Action Run)> steps)
     {
         if (steps.Count == 0) return;
         var status = new TextBlock { Margin = new Thickness(0, 10, 0, 0), Opacity = 0.8 };
@@ -121,8 +121,8 @@ public static partial class LanternRename
             {
                 // The description appears before the step runs, so the window names the work in
                 // progress rather than the work just finished.
-                status.Text = steps[i].Item1 + "…";
-                var act = steps[i].Item2;
+                status.Text = steps[i].Label + "…";
+                var act = steps[i].Run;
                 // A failing step is swallowed and the bar still advances, so one failure never
                 // stalls the window or blocks the steps after it.
                 try { await Task.Run(act); } catch { }

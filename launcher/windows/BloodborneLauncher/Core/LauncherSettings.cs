@@ -161,7 +161,7 @@ public sealed class LauncherSettings
         get => Secret.Unprotect(Str("online_password"));
         // When protection yields nothing the plain value is stored, so the getter receives both
         // protected and plain text.
-        set => Set("online_password", Secret.Protect(value) is { Length: > 0 } sealed_ ? sealed_ : value);
+        set => Set("online_password", Secret.Protect(value) is { Length: > 0 } protectedText ? protectedText : value);
     }
 
     /// <summary>The server token. Stored protected like the password.</summary>

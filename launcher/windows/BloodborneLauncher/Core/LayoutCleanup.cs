@@ -61,10 +61,10 @@ public static class LayoutCleanup
     /// </summary>
     private static void Remove(string path)
     {
-        // Bloodborne.xml is kept as a .bak instead of being deleted.
+        // Bloodborne.xml is kept as a .bak instead of being deleted. Move with overwrite replaces an
+        // existing .bak.
         if (Path.GetFileName(path) == "Bloodborne.xml" && File.Exists(path)) { File.Move(path, path + ".bak", true); return; }
-        // Reached for any file other than Bloodborne.xml. Move with overwrite replaces an existing
-        // .bak.
+        // Reached for any file other than Bloodborne.xml.
         if (File.Exists(path)) { File.SetAttributes(path, FileAttributes.Normal); File.Delete(path); return; }
         var root = new DirectoryInfo(path);
         if (!root.Exists) return;

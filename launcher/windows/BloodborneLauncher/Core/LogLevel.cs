@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Windows;
-using System.Windows.Threading;
-
 namespace BloodborneLauncher.Core;
 
 /// <summary>What kind of line a launcher log entry is (the log panel tints by it).</summary>

@@ -30,10 +30,9 @@ public static class MemoryCheck
         // Example: 3840x2160 with fsr3 and preset 1 (scale 1.5) renders 2560x1440. That is above
         // 1920x1080, so the pool is 9152 + 1024.
         var (w, h) = Choices.OutputSize(outputRes ?? ini.Get("output_res", "1920x1080"));
-        var (projW, projH) = (w, h);
         var upscaler = ini.Get("upscaler", "fsr3");
         // Output of exactly 1920x1080, or TAA, counts as small whatever the preset.
-        if ((projW == 1920 && projH == 1080) || upscaler == "taa") return false;
+        if ((w == 1920 && h == 1080) || upscaler == "taa") return false;
         var scale = 1.0;
         if (upscaler != "off")
         {
@@ -42,8 +41,8 @@ public static class MemoryCheck
             scale = PresetScales[Math.Clamp(preset, 0, PresetScales.Length - 1)];
         }
         // Rounded to a multiple of 4: 3840 / 1.7 / 4 = 564.7, which rounds to 565, giving 2260.
-        var renderWidth = (long)Math.Round(projW / scale / 4) * 4;
-        var renderHeight = (long)Math.Round(projH / scale / 4) * 4;
+        var renderWidth = (long)Math.Round(w / scale / 4) * 4;
+        var renderHeight = (long)Math.Round(h / scale / 4) * 4;
         return renderWidth * renderHeight > 1920L * 1080;
     }
 
@@ -90,7 +89,7 @@ public static class MemoryCheck
             "Performance Settings › Advanced › Virtual memory › Change. Closing other programs also helps.";
     }
 
-    /// <summary>System managed flag and the configured size in MiB from the Memory Manager registry value;
+    /// <summary>System managed flag and the configured size in MiB from the Memory Management registry value;
     /// "unknown" (true) when the value cannot be read.</summary>
     private static (bool SystemManaged, long MiB) PageFile()
     {
@@ -105,12 +104,12 @@ public static class MemoryCheck
             {
                 // "path initialMB maximumMB"; a "?:" drive letter, a missing or unparsable maximum,
                 // or a maximum of 0 means "could not tell".
-                var token = file.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                if (token[0].StartsWith("?:", StringComparison.Ordinal)) return (true, 0);
-                if (token.Length < 3) return (true, 0);
-                if (!long.TryParse(token[2], out var missing)) return (true, 0);
-                if (missing == 0) return (true, 0);
-                total += missing;
+                var fields = file.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (fields[0].StartsWith("?:", StringComparison.Ordinal)) return (true, 0);
+                if (fields.Length < 3) return (true, 0);
+                if (!long.TryParse(fields[2], out var maximumMB)) return (true, 0);
+                if (maximumMB == 0) return (true, 0);
+                total += maximumMB;
             }
             // When no entry is left after skipping blanks, the result is (false, 0), which the
             // caller reports as the page file being off.

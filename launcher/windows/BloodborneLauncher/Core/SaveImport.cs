@@ -92,11 +92,11 @@ public static class SaveImport
     {
         // Both the roaming application data folder and Documents are searched for a shadPS4
         // folder.
-        var documents = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         var docs = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         var roots = new[]
         {
-            (Path.Combine(documents, "shadPS4"), "shadPS4"),
+            (Path.Combine(appData, "shadPS4"), "shadPS4"),
             (Path.Combine(docs, "shadPS4"),  "shadPS4"),
         };
 
