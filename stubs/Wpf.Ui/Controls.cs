@@ -137,9 +137,3 @@ public class InfoBar : System.Windows.Controls.ContentControl
 
 /// <summary>A framed panel for one piece of content.</summary>
 public class Card : System.Windows.Controls.ContentControl { }
-
-/// <summary>A message window (named by an alias only).</summary>
-public class MessageBox : Window { }
-
-/// <summary>A check box (named by an alias only).</summary>
-public class CheckBox : System.Windows.Controls.CheckBox { }

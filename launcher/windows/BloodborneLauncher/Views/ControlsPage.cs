@@ -8,16 +8,11 @@ using Microsoft.Win32;
 using Wpf.Ui.Controls;
 using Button = Wpf.Ui.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
-using CheckBox = System.Windows.Controls.CheckBox;
-using DockPanel = System.Windows.Controls.DockPanel;
 using Grid = System.Windows.Controls.Grid;
-using MessageBox = Wpf.Ui.Controls.MessageBox;
 using Orientation = System.Windows.Controls.Orientation;
-using Slider = System.Windows.Controls.Slider;
 using StackPanel = System.Windows.Controls.StackPanel;
 using TextBlock = System.Windows.Controls.TextBlock;
 using TextBox = Wpf.Ui.Controls.TextBox;
-using ToolTip = System.Windows.Controls.ToolTip;
 using WrapPanel = System.Windows.Controls.WrapPanel;
 
 namespace BloodborneLauncher.Views;

@@ -1,5 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
 using BloodborneLauncher.Core;
 using Wpf.Ui.Controls;
 using ComboBox = System.Windows.Controls.ComboBox;
