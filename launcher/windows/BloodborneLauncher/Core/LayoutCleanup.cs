@@ -32,7 +32,7 @@ public static class LayoutCleanup
         // When the engine directory resolves to the folder itself, the folder is not treated as a
         // package and nothing at its root is listed.
         if (string.IsNullOrEmpty(package) || Paths.EngineDirOf(package) == package
-            || !File.Exists(Path.Combine(package, "package.json"))
+            || !File.Exists(Path.Combine(package, Updater.PackageFile))
             || !File.Exists(Path.Combine(package, "engine", "out", "bb-probe.exe")))
             return result;
         foreach (var name in OldEngine)

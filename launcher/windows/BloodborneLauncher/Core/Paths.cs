@@ -16,7 +16,7 @@ public static class Paths
 
     /// <summary>A package of the new layout: package.json beside engine\out\bb-probe.exe.</summary>
     private static bool IsPackage(string dir) =>
-        File.Exists(Path.Combine(dir, "package.json")) && File.Exists(Path.Combine(dir, "engine", "out", "bb-probe.exe"));
+        File.Exists(Path.Combine(dir, Updater.PackageFile)) && File.Exists(Path.Combine(dir, "engine", "out", "bb-probe.exe"));
 
     /// <summary>Whether the folder holds an engine of either layout.</summary>
     public static bool IsPortDir(string? dir) =>

@@ -31,7 +31,7 @@ public static partial class Updater
 
     public const string ExeName = "Lantern Engine.exe";
     public const string OldExeName = "Bloodborne Launcher.exe";
-    private const string PackageFile = "package.json";
+    internal const string PackageFile = "package.json";
 
     /// <summary>Never overwritten by a package.</summary>
     private static readonly string[] Kept =

@@ -633,7 +633,7 @@ public sealed class SettingsPage : LauncherPage
         var stamp = Build.SourceStamp.Read(Build.SourceStamp.AppDirOf(source));
         // The launcher counts as up to date when the hash computed from the sources equals the one
         // stored in the stamp.
-        var sourceState = Build.SourceStamp.Compute(source, "BloodborneLauncher") == stamp.Launcher
+        var sourceState = Build.SourceStamp.Compute(source, Build.SourceStamp.LauncherProject) == stamp.Launcher
             ? "Up to date with the sources"
             : "The sources changed since this build: rebuild to pick the changes up";
         // A default built time means the stamp has none, so no date is shown.
