@@ -50,8 +50,7 @@ public static class CrashReport
 
         report.AppendLine().AppendLine("bbport.ini changed from its defaults:");
         // The same defaults IniFile.Load starts from.
-        var iniDefaults = IniFile.Defaults.ToDictionary(d => d.Key, d => d.Value);
-        foreach (var effect in Choices.Effects) iniDefaults[effect.Key] = effect.On ? "1" : "0";
+        var iniDefaults = IniFile.DefaultValues();
         foreach (var (key, value) in ini.Values.OrderBy(p => p.Key, StringComparer.Ordinal))
             if (iniDefaults.GetValueOrDefault(key) != value) report.AppendLine($"  {key}={value}");
 

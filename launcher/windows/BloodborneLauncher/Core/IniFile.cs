@@ -37,14 +37,22 @@ public sealed class IniFile
     /// <summary>Why the last Load could not read a file that exists; Save then leaves the file alone.</summary>
     private Exception? _readError;
 
+    /// <summary>Each key's value while the file does not set it: the built-in defaults, then the
+    /// effects' own. The crash report measures changes against the same map.</summary>
+    public static Dictionary<string, string> DefaultValues()
+    {
+        var values = Defaults.ToDictionary(d => d.Key, d => d.Value, StringComparer.Ordinal);
+        foreach (var e in Choices.Effects) values[e.Key] = e.On ? "1" : "0";
+        return values;
+    }
+
     public void Load()
     {
         // The order is built-in defaults, then effect defaults, then the file, so any line on disk
         // overrides both kinds of default.
         _changed.Clear();
         _values.Clear();
-        foreach (var (k, v) in Defaults) _values[k] = v;
-        foreach (var e in Choices.Effects) _values[e.Key] = e.On ? "1" : "0";
+        foreach (var (k, v) in DefaultValues()) _values[k] = v;
         _lines = [];
         _readError = null;
         try
