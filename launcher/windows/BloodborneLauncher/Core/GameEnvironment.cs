@@ -346,12 +346,13 @@ public static class GameEnvironment
 
         // Engine switches that differ from their defaults, only outside safe mode,
         // which exists precisely to put the switches back.
-        if (!s.Bool("safe_mode_next")) foreach (var (key, value) in EngineSwitches.Changed(s)) env[key] = value;
-
-        // The chosen cheats, with their amounts; safe mode leaves them out like the switches.
         if (!s.Bool("safe_mode_next"))
+        {
+            foreach (var (key, value) in EngineSwitches.Changed(s)) env[key] = value;
+            // The chosen cheats, with their amounts; safe mode leaves them out like the switches.
             foreach (var (key, variable) in CheatVariables)
                 if (s.Bool(key)) env[variable] = s.Int(key + "_amount").ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
 
         // Applied after safe mode, so user-typed variables override even the safe-mode values.
         foreach (var (key, value) in ExtraVariables(s)) env[key] = value;
