@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace BloodborneLauncher.Core;
 
 /// <summary>
@@ -54,7 +56,7 @@ public static class PadMap
     /// <summary>The ini key of an input: "d-pad up" is pad_d_pad_up, so the key stays one that a
     /// shared settings code carries (letters, digits and underscores).</summary>
     private static string Key(string input) =>
-        "pad_" + System.Text.RegularExpressions.Regex.Replace(input.ToLowerInvariant(), "[^a-z0-9]+", "_").Trim('_');
+        "pad_" + Regex.Replace(input.ToLowerInvariant(), "[^a-z0-9]+", "_").Trim('_');
 
     /// <summary>The buttons on an input; with no line in the ini, its default. A stored empty
     /// value is an unbound input, not the default.</summary>
